@@ -80,7 +80,7 @@ sealed class MonitorLoop {
                 // pause state and the watcher count.
                 DateTime now = DateTime.UtcNow; if (now >= nextDrives) { try { Drives(); } catch (Exception ex) { App.Log(log, "Inventario volumi" + " · " + ex.Message); } nextDrives = now.AddSeconds(5); }
                 bool paused = App.Paused();
-                if (now >= nextBeat) { App.Save(heartbeat, App.Json().Serialize(new { instante = now.ToString("o"), ruolo = "SERVER", version = "0.10.5", pid = Process.GetCurrentProcess().Id, pausa = paused, volumi = watchers.Count })); nextBeat = now.AddSeconds(5); }
+                if (now >= nextBeat) { App.Save(heartbeat, App.Json().Serialize(new { utc = now.ToString("o"), ruolo = "SERVER", version = "0.10.5", pid = Process.GetCurrentProcess().Id, pausa = paused, watchers = watchers.Count })); nextBeat = now.AddSeconds(5); }
                 lock (gate) {
                     // While paused the queue is emptied, not kept, so changes made during a pause
                     // are never checked by the monitor.

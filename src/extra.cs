@@ -120,7 +120,7 @@ internal static class Premium {
   if(cancel()) throw new OperationCanceledException(); if(errors>0) progress.Warn();
   // A baseline is saved only when every file was read, so a later check cannot report unread files
   // as changes.
-  if(create){ if(errors>0) throw new IOException("Riferimento non salvato. Elementi illeggibili: "+errors); App.Save(reference,App.Json().Serialize(new o<string,string,q<string,string>[]>(folder,DateTime.UtcNow.ToString("o"),current.Select(h=>new q<string,string>(h.Key,h.Value)).ToArray()))); return "Riferimento SHA-256 salvato · "+current.Count+" file.";}
+  if(create){ if(errors>0) throw new IOException("Riferimento non salvato. Elementi illeggibili: "+errors); App.Save(reference,App.Json().Serialize(new{folder=folder,utc=DateTime.UtcNow.ToString("o"),files=current.Select(h=>new{path=h.Key,hash=h.Value}).ToArray()})); return "Riferimento SHA-256 salvato · "+current.Count+" file.";}
   // Each saved entry found is removed from the current set, leaving only new files for the count
   // after the loop.
   var saved=App.Items(App.Load(reference)["files"]).OfType<Dictionary<string,object>>(); var details=new List<string>(); int changed=0; foreach(var item in saved) { string p=App.Str(item,"path"),now; string state=!current.TryGetValue(p,out now)?"Assente o illeggibile":!string.Equals(now,App.Str(item,"hash"),StringComparison.OrdinalIgnoreCase)?"Modificato":""; if(state!="") { changed++; if(details.Count<250) details.Add(state+" · "+p);} current.Remove(p);}
