@@ -73,4 +73,12 @@ public class AppTests
         Assert.Equal("\"C:\\a b\\\\\"", App.Quote("C:\\a b\\"));
         Assert.Equal("\"say \\\"hi\\\"\"", App.Quote("say \"hi\""));
     }
+
+    [Fact]
+    public void MediaDevicesLoadsFromTheEmbeddedCopy()
+    {
+        var assembly = PortableAssembly.Resolve(null, new ResolveEventArgs("MediaDevices, Version=1.0.0.0"));
+        Assert.NotNull(assembly.GetType("MediaDevices.MediaDevice"));
+        Assert.Null(PortableAssembly.Resolve(null, new ResolveEventArgs("Other")));
+    }
 }
