@@ -121,18 +121,170 @@ static class RootkitCatalog {
         return result;
     }
     internal static bool Candidate(string extension) { return Drivers.Contains(extension ?? ""); }
-    internal static string Update(bool force) { throw new NotImplementedException("issue 4"); }
-    internal static string Scan(CancellationToken token, ScanProgress progress) { throw new NotImplementedException("issue 4"); }
+    /// <summary>
+    /// Downloads LOLDrivers' catalog (a JSON array of drivers, each with KnownVulnerableSamples
+    /// holding SHA256) at most every 6 hours unless forced. The address comes from key
+    /// "loldrivers" of App.Data\servizi.json, else the public one. Failure throws and keeps the
+    /// cached catalog.
+    /// </summary>
+    internal static string Update(bool force) {
+        if (!force && File.Exists(Cache) && DateTime.UtcNow - File.GetLastWriteTimeUtc(Cache) < TimeSpan.FromHours(6))
+            return "LOLDrivers · catalogo controllato il " + File.GetLastWriteTime(Cache).ToString("dd/MM/yyyy HH:mm") + " · " + Load().Count + " impronte · prossimo controllo dopo 6 ore.";
+        string address = App.Str(App.Load(Path.Combine(App.Data, "servizi.json")), "loldrivers"); if (address == "") address = "https://www.loldrivers.io/api/drivers.json";
+        string text;
+        try { using (var web = new System.Net.WebClient { Encoding = App.Utf }) text = web.DownloadString(address); }
+        catch (System.Net.WebException ex) { throw new IOException("catalogo non raggiungibile (" + address + ") · " + ex.Message, ex); }
+        var hashes = new SortedSet<string>(StringComparer.Ordinal);
+        object[] drivers;
+        try { drivers = App.Json().DeserializeObject(text) as object[]; } catch (ArgumentException) { drivers = null; }
+        if (drivers == null) throw new InvalidDataException("catalogo non valido.");
+        foreach (var driver in drivers.OfType<Dictionary<string, object>>()) {
+            object samples; driver.TryGetValue("KnownVulnerableSamples", out samples);
+            foreach (var sample in App.Items(samples).OfType<Dictionary<string, object>>()) {
+                string hash = App.Str(sample, "SHA256").Trim().ToLowerInvariant();
+                if (System.Text.RegularExpressions.Regex.IsMatch(hash, "^[0-9a-f]{64}$")) hashes.Add(hash);
+            }
+        }
+        if (hashes.Count == 0) throw new InvalidDataException("catalogo senza impronte SHA-256.");
+        App.Save(Cache, string.Join("\n", hashes) + "\n");
+        return "LOLDrivers · catalogo aggiornato · " + hashes.Count + " impronte.";
+    }
+    /// <summary>
+    /// Checks the drivers registered as services (on Windows) and the driver files under
+    /// System32\drivers and DriverStore against the catalog.
+    /// </summary>
+    internal static string Scan(CancellationToken token, ScanProgress progress) {
+        var catalog = Load(); var result = new System.Text.StringBuilder("ANTI-ROOTKIT RENVERIO\r\n");
+        if (catalog.Count == 0) { progress.Begin("Catalogo LOLDrivers assente", 0); progress.Warn(); return result.Append("Catalogo LOLDrivers non ancora scaricato. Scegli Aggiorna firme.").ToString(); }
+        result.AppendLine("Catalogo LOLDrivers: " + catalog.Count + " impronte.");
+        var files = new HashSet<string>(StringComparer.OrdinalIgnoreCase); int errors = 0, registered = 0, missing = 0; Func<bool> cancel = delegate { return token.IsCancellationRequested; };
+        if (StorageVolumes.IsWindows) {
+            using (var services = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services"))
+                foreach (string name in services == null ? new string[0] : services.GetSubKeyNames()) {
+                    token.ThrowIfCancellationRequested();
+                    try {
+                        using (var service = services.OpenSubKey(name)) {
+                            // Type 1 is a kernel driver and 2 a file system driver.
+                            object type = service == null ? null : service.GetValue("Type"), image = service == null ? null : service.GetValue("ImagePath");
+                            if (!(type is int) || ((int)type != 1 && (int)type != 2) || image == null) continue;
+                            string file = Environment.ExpandEnvironmentVariables(image.ToString().Trim().Trim('"'));
+                            if (file.StartsWith(@"\??\")) file = file.Substring(4);
+                            else if (file.StartsWith(@"\SystemRoot\", StringComparison.OrdinalIgnoreCase)) file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), file.Substring(12));
+                            else if (!Path.IsPathRooted(file)) file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), file);
+                            registered++; if (File.Exists(file)) { if (files.Add(file)) progress.Found(); } else missing++;
+                        }
+                    } catch (System.Security.SecurityException) { errors++; } catch (IOException) { errors++; } catch (UnauthorizedAccessException) { errors++; } catch (ArgumentException) { errors++; }
+                }
+            result.AppendLine("Driver registrati: " + registered + " · file non trovati: " + missing + ".");
+        } else result.AppendLine("Elenco dei driver registrati disponibile solo su Windows.");
+        string system = Environment.SystemDirectory;
+        if (system == "") result.AppendLine("Cartelle dei driver di Windows non presenti su questo sistema.");
+        else foreach (string folder in new[] { Path.Combine(system, "drivers"), Path.Combine(system, "DriverStore") })
+                if (Directory.Exists(folder)) foreach (string file in Scanning.Walk(folder, delegate (string x) { errors++; }, cancel)) if (Candidate(Path.GetExtension(file)) && files.Add(file)) progress.Found();
+        progress.Begin("Impronte dei driver", files.Count); int known = 0;
+        foreach (string file in files) {
+            token.ThrowIfCancellationRequested();
+            try { string hash = App.Hash(file); if (catalog.Contains(hash)) { known++; result.AppendLine(file + " · Driver malevolo noto · LOLDrivers · SHA-256 " + hash); } }
+            catch (IOException) { errors++; } catch (UnauthorizedAccessException) { errors++; }
+            progress.Advance();
+        }
+        if (errors > 0) progress.Warn();
+        return result.Append("File driver analizzati: " + files.Count + " · Driver malevoli noti: " + known + " · Accessi non riusciti: " + errors).ToString();
+    }
 }
+/// <summary>
+/// The file choice of a quick device scan, for folders and for portable devices alike.
+/// </summary>
 static class QuickMedia {
-    internal static List<T> Select<T>(T root, Func<T, IEnumerable<T>> children, Func<T, bool> isDirectory, Func<T, string> name, Func<T, long> length, Func<T, bool> unusable, Func<bool> cancel, out int errors) { throw new NotImplementedException("issue 4"); }
+    static readonly string[] Ranks = { "", ".ps1 .bat .cmd .js .jse .vbs .vbe .hta .wsf", ".lnk .url .pif .scf", ".exe .dll .com .scr .msi .cpl .sys" };
+    static readonly HashSet<string> Archives = new HashSet<string>(".zip .7z .rar .cab .iso .img .vhd .vhdx .tar .gz .tgz .bz2 .xz .jar".Split(' '), StringComparer.OrdinalIgnoreCase);
+    static int Rank(string name) {
+        if (name.Equals("autorun.inf", StringComparison.OrdinalIgnoreCase)) return 0;
+        string extension = Path.GetExtension(name);
+        for (int rank = 1; rank < Ranks.Length; rank++) if (extension.Length > 0 && Ranks[rank].Split(' ').Contains(extension, StringComparer.OrdinalIgnoreCase)) return rank;
+        return Ranks.Length;
+    }
+    /// <summary>
+    /// The files of the root and of its first two folder levels: autostart, scripts, shortcuts and
+    /// executables first, in that order, then the rest. Archives and files over 16 MiB are left
+    /// to the deep scan. Unusable entries and folders that cannot be listed count as errors.
+    /// </summary>
+    internal static List<T> Select<T>(T root, Func<T, IEnumerable<T>> children, Func<T, bool> isDirectory, Func<T, string> name, Func<T, long> length, Func<T, bool> unusable, Func<bool> cancel, out int errors) {
+        errors = 0; var picked = new List<KeyValuePair<int, T>>(); var level = new List<T> { root };
+        for (int depth = 0; depth <= 2; depth++) {
+            var next = new List<T>();
+            foreach (T folder in level) {
+                List<T> entries;
+                try { entries = children(folder).ToList(); } catch (Exception ex) when (!(ex is OperationCanceledException)) { errors++; continue; }
+                foreach (T entry in entries) {
+                    if (cancel()) throw new OperationCanceledException();
+                    try {
+                        if (unusable(entry)) errors++;
+                        else if (isDirectory(entry)) next.Add(entry);
+                        else if (!Archives.Contains(Path.GetExtension(name(entry))) && length(entry) <= 16L * 1024 * 1024) picked.Add(new KeyValuePair<int, T>(Rank(name(entry)), entry));
+                    } catch (Exception ex) when (!(ex is OperationCanceledException)) { errors++; }
+                }
+            }
+            level = next;
+        }
+        return picked.OrderBy(delegate (KeyValuePair<int, T> p) { return p.Key; }).Select(delegate (KeyValuePair<int, T> p) { return p.Value; }).ToList();
+    }
 }
+/// <summary>
+/// The mounted volumes. A volume's identity is its volume name on Windows (\\?\Volume{…}\);
+/// elsewhere a fingerprint of its mount point, format, label and size. The monitor watches the
+/// internal volumes of the last observation and maps queued paths back through it.
+/// </summary>
 static class StorageVolumes {
+    static readonly object gate = new object(); static List<DataDevice> observed;
     internal static bool IsWindows { get { return Environment.OSVersion.Platform == PlatformID.Win32NT; } }
-    internal static List<DataDevice> Snapshot() { throw new NotImplementedException("issue 4"); }
-    internal static string Identity(string root) { throw new NotImplementedException("issue 4"); }
-    internal static bool Trusted(string id) { throw new NotImplementedException("issue 4"); }
-    internal static void ObserveForMonitor(List<DataDevice> devices) { throw new NotImplementedException("issue 4"); }
-    internal static string MonitorPath(string path) { throw new NotImplementedException("issue 4"); }
-    internal static bool CanMonitor(string path) { throw new NotImplementedException("issue 4"); }
+    [System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode, SetLastError = true)]
+    static extern bool GetVolumeNameForVolumeMountPointW(string mountPoint, System.Text.StringBuilder name, int length);
+
+    static string Identity(DriveInfo drive) {
+        if (!drive.IsReady) return "";
+        string root = drive.RootDirectory.FullName;
+        if (!IsWindows) return App.HashText(root + "|" + drive.DriveFormat + "|" + drive.VolumeLabel + "|" + drive.TotalSize);
+        var name = new System.Text.StringBuilder(64);
+        return GetVolumeNameForVolumeMountPointW(root.TrimEnd('\\') + "\\", name, name.Capacity) ? name.ToString() : "";
+    }
+    internal static List<DataDevice> Snapshot() {
+        var result = new List<DataDevice>();
+        foreach (DriveInfo drive in DriveInfo.GetDrives()) {
+            try {
+                string id = Identity(drive), root = drive.RootDirectory.FullName, label = drive.VolumeLabel;
+                if (id.Length > 0) result.Add(new DataDevice { Id = id, Path = root, Label = label.Length == 0 || label == root ? root : label + " (" + root.TrimEnd('\\') + ")", Internal = drive.DriveType == DriveType.Fixed });
+            } catch (IOException) { } catch (UnauthorizedAccessException) { }
+        }
+        return result;
+    }
+    internal static string Identity(string root) {
+        try {
+            foreach (DriveInfo drive in DriveInfo.GetDrives())
+                if (string.Equals(drive.RootDirectory.FullName, root, StringComparison.OrdinalIgnoreCase)) return Identity(drive);
+        } catch (IOException) { } catch (UnauthorizedAccessException) { }
+        return "";
+    }
+    /// <summary>An identity is trusted when the last observation saw it only on internal volumes.</summary>
+    internal static bool Trusted(string id) {
+        lock (gate) return id.Length > 0 && observed != null && observed.Any(delegate (DataDevice d) { return d.Id == id; }) && observed.All(delegate (DataDevice d) { return d.Id != id || d.Internal; });
+    }
+    internal static void ObserveForMonitor(List<DataDevice> devices) { lock (gate) observed = new List<DataDevice>(devices); }
+    /// <summary>
+    /// The path again when the watched volume holding it (the longest matching root) still has
+    /// the identity it was observed with, else null. Without an observation one is taken now.
+    /// </summary>
+    internal static string MonitorPath(string path) {
+        DataDevice volume;
+        lock (gate) {
+            if (observed == null) observed = Snapshot();
+            volume = observed.Where(delegate (DataDevice d) { return d.Internal && (path + Path.DirectorySeparatorChar).StartsWith(d.Path.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase); })
+                .OrderByDescending(delegate (DataDevice d) { return d.Path.Length; }).FirstOrDefault();
+        }
+        return volume != null && Trusted(volume.Id) && Identity(volume.Path) == volume.Id ? path : null;
+    }
+    internal static bool CanMonitor(string path) {
+        try { return !string.IsNullOrEmpty(path) && Path.IsPathRooted(path) && MonitorPath(Path.GetFullPath(path)) != null; }
+        catch (ArgumentException) { return false; } catch (NotSupportedException) { return false; } catch (IOException) { return false; }
+    }
 }

@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
 using Xunit;
 
 /// <summary>
@@ -63,5 +66,56 @@ public class EngineTests : IDisposable
         var clock = Stopwatch.StartNew(); string found;
         Assert.Throws<OperationCanceledException>(() => Engine.Scan(fifo, true, () => clock.ElapsedMilliseconds > 1000, out found, false, null, false));
         Assert.InRange(clock.ElapsedMilliseconds, 1000, 8000);
+    }
+
+    [Fact]
+    public void DriverCatalogIsParsedKeptSixHoursAndFlagsKnownDrivers()
+    {
+        string cache = Path.Combine(App.Data, "loldrivers-sha256.txt"), settings = Path.Combine(App.Data, "servizi.json");
+        string oldCache = App.Read(cache, null), oldSettings = App.Read(settings, null); DateTime oldTime = File.GetLastWriteTimeUtc(cache);
+        var free = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0); free.Start(); int port = ((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
+        var server = new HttpListener(); server.Prefixes.Add("http://127.0.0.1:" + port + "/"); server.Start();
+        string served = "", driver = Path.Combine(folder, "campione.sys"), other = new string('a', 64);
+        new Thread(() => { try { while (true) { var c = server.GetContext(); var b = App.Utf.GetBytes(served); c.Response.OutputStream.Write(b, 0, b.Length); c.Response.Close(); } } catch (Exception) { } }) { IsBackground = true }.Start();
+        try
+        {
+            var values = App.Load(settings); values["loldrivers"] = "http://127.0.0.1:" + port + "/drivers.json"; App.Save(settings, App.Json().Serialize(values));
+            File.WriteAllText(driver, "driver di prova");
+            string hash = App.Hash(driver);
+            served = "[{\"Id\":\"1\",\"KnownVulnerableSamples\":[{\"SHA256\":\"" + hash.ToUpperInvariant() + "\"},{\"SHA256\":\"\"}]},{\"Id\":\"2\"},{\"KnownVulnerableSamples\":[{\"MD5\":\"x\",\"SHA256\":\"" + other + "\"}]}]";
+            Assert.Equal("LOLDrivers · catalogo aggiornato · 2 impronte.", RootkitCatalog.Update(true));
+            Assert.Contains("campione.sys · Driver malevolo noto · LOLDrivers · SHA-256 " + hash, Scanning.Manual(folder, () => false, new ScanProgress()));
+            served = "non è JSON";
+            Assert.StartsWith("LOLDrivers · catalogo controllato il ", RootkitCatalog.Update(false));
+            Assert.Throws<InvalidDataException>(() => RootkitCatalog.Update(true));
+            Assert.Equal(new[] { other, hash }.OrderBy(h => h, StringComparer.Ordinal), RootkitCatalog.Load().OrderBy(h => h, StringComparer.Ordinal));
+            File.SetLastWriteTimeUtc(cache, DateTime.UtcNow.AddHours(-7));
+            served = "[{\"KnownVulnerableSamples\":[{\"SHA256\":\"" + other + "\"}]}]";
+            Assert.Equal("LOLDrivers · catalogo aggiornato · 1 impronte.", RootkitCatalog.Update(false));
+        }
+        finally
+        {
+            server.Close();
+            if (oldSettings == null) File.Delete(settings); else App.Save(settings, oldSettings);
+            if (oldCache == null) File.Delete(cache); else { App.Save(cache, oldCache); File.SetLastWriteTimeUtc(cache, oldTime); }
+        }
+    }
+
+    sealed class Entry { public string Name; public long Size; public Entry[] Items; public bool Link; }
+
+    [Fact]
+    public void QuickSelectionKeepsTwoLevelsPriorityFirstAndLeavesArchivesAndLargeFiles()
+    {
+        var root = new Entry { Items = new[] {
+            new Entry { Name = "leggimi.txt" }, new Entry { Name = "setup.exe" }, new Entry { Name = "grande.txt", Size = 16L * 1024 * 1024 + 1 },
+            new Entry { Name = "pacchetto.zip" }, new Entry { Name = "collegamento", Link = true },
+            new Entry { Name = "a", Items = new[] { new Entry { Name = "avvia.lnk" }, new Entry { Name = "bloccata" },
+                new Entry { Name = "b", Items = new[] { new Entry { Name = "autorun.inf" }, new Entry { Name = "script.ps1" },
+                    new Entry { Name = "c", Items = new[] { new Entry { Name = "profondo.exe" } } } } } } } } };
+        int errors;
+        var picked = QuickMedia.Select(root, e => e.Items ?? throw new UnauthorizedAccessException(), e => e.Items != null || e.Name == "bloccata", e => e.Name, e => e.Size, e => e.Link, () => false, out errors);
+        Assert.Equal(new[] { "autorun.inf", "script.ps1", "avvia.lnk", "setup.exe", "leggimi.txt" }, picked.Select(e => e.Name));
+        Assert.Equal(2, errors);
+        Assert.Throws<OperationCanceledException>(() => QuickMedia.Select(root, e => e.Items, e => e.Items != null, e => e.Name, e => e.Size, e => e.Link, () => true, out errors));
     }
 }
