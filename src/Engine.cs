@@ -129,7 +129,7 @@ static class RootkitCatalog {
     /// </summary>
     internal static string Update(bool force) {
         if (!force && File.Exists(Cache) && DateTime.UtcNow - File.GetLastWriteTimeUtc(Cache) < TimeSpan.FromHours(6))
-            return "LOLDrivers · catalogo controllato il " + File.GetLastWriteTime(Cache).ToString("dd/MM/yyyy HH:mm") + " · " + Load().Count + " impronte · prossimo controllo dopo 6 ore.";
+            return "LOLDrivers · catalogo controllato il " + File.GetLastWriteTime(Cache).ToString("dd/MM/yyyy HH:mm") + " · impronte: " + Load().Count + " · prossimo controllo dopo 6 ore.";
         string address = App.Str(App.Load(Path.Combine(App.Data, "servizi.json")), "loldrivers"); if (address == "") address = "https://www.loldrivers.io/api/drivers.json";
         string text;
         try { using (var web = new System.Net.WebClient { Encoding = App.Utf }) text = web.DownloadString(address); }
@@ -147,7 +147,7 @@ static class RootkitCatalog {
         }
         if (hashes.Count == 0) throw new InvalidDataException("catalogo senza impronte SHA-256.");
         App.Save(Cache, string.Join("\n", hashes) + "\n");
-        return "LOLDrivers · catalogo aggiornato · " + hashes.Count + " impronte.";
+        return "LOLDrivers · catalogo aggiornato · impronte: " + hashes.Count + ".";
     }
     /// <summary>
     /// Checks the drivers registered as services (on Windows) and the driver files under

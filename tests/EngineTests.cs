@@ -83,7 +83,7 @@ public class EngineTests : IDisposable
             File.WriteAllText(driver, "driver di prova");
             string hash = App.Hash(driver);
             served = "[{\"Id\":\"1\",\"KnownVulnerableSamples\":[{\"SHA256\":\"" + hash.ToUpperInvariant() + "\"},{\"SHA256\":\"\"}]},{\"Id\":\"2\"},{\"KnownVulnerableSamples\":[{\"MD5\":\"x\",\"SHA256\":\"" + other + "\"}]}]";
-            Assert.Equal("LOLDrivers · catalogo aggiornato · 2 impronte.", RootkitCatalog.Update(true));
+            Assert.Equal("LOLDrivers · catalogo aggiornato · impronte: 2.", RootkitCatalog.Update(true));
             Assert.Contains("campione.sys · Driver malevolo noto · LOLDrivers · SHA-256 " + hash, Scanning.Manual(folder, () => false, new ScanProgress()));
             served = "non è JSON";
             Assert.StartsWith("LOLDrivers · catalogo controllato il ", RootkitCatalog.Update(false));
@@ -91,7 +91,7 @@ public class EngineTests : IDisposable
             Assert.Equal(new[] { other, hash }.OrderBy(h => h, StringComparer.Ordinal), RootkitCatalog.Load().OrderBy(h => h, StringComparer.Ordinal));
             File.SetLastWriteTimeUtc(cache, DateTime.UtcNow.AddHours(-7));
             served = "[{\"KnownVulnerableSamples\":[{\"SHA256\":\"" + other + "\"}]}]";
-            Assert.Equal("LOLDrivers · catalogo aggiornato · 1 impronte.", RootkitCatalog.Update(false));
+            Assert.Equal("LOLDrivers · catalogo aggiornato · impronte: 1.", RootkitCatalog.Update(false));
         }
         finally
         {
