@@ -156,7 +156,7 @@ static class RootkitCatalog {
     internal static string Scan(CancellationToken token, ScanProgress progress) {
         var catalog = Load(); var result = new System.Text.StringBuilder("ANTI-ROOTKIT RENVERIO\r\n");
         if (catalog.Count == 0) { progress.Begin("Catalogo LOLDrivers assente", 0); progress.Warn(); return result.Append("Catalogo LOLDrivers non ancora scaricato. Scegli Aggiorna firme.").ToString(); }
-        result.AppendLine("Catalogo LOLDrivers: " + catalog.Count + " impronte.");
+        result.AppendLine("Catalogo LOLDrivers · impronte: " + catalog.Count + ".");
         var files = new HashSet<string>(StringComparer.OrdinalIgnoreCase); int errors = 0, registered = 0, missing = 0; Func<bool> cancel = delegate { return token.IsCancellationRequested; };
         if (StorageVolumes.IsWindows) {
             using (var services = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services"))

@@ -37,7 +37,7 @@ public class EngineTests : IDisposable
     public void Dispose()
     {
         File.Delete(signature); Directory.Delete(folder, true);
-        if (created) Directory.Delete(database, true);
+        if (created && !Directory.EnumerateFileSystemEntries(database).Any()) Directory.Delete(database);
         if (linked) Directory.Delete(programs, true);
     }
 
