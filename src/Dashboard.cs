@@ -840,7 +840,7 @@ internal sealed class Dashboard : Form {
         Card card=PanelCard("Protezione web");
         LabelIn(card,"Con l’estensione RenveRio attiva, il filtro controlla i link aperti nel browser e nella webmail di qualsiasi provider. Avvisa quando trova indicatori di phishing.");
         FlowLayoutPanel row=Row(card);
-        Btn(row,"Verifica indirizzo",delegate{Process.Start(new ProcessStartInfo(Path.Combine(WebModule(),"check.html")){UseShellExecute=true});},true);
-        Btn(row,"Apri estensione di collaudo",delegate{Process.Start(new ProcessStartInfo(WebModule()){UseShellExecute=true});},false);
+        Btn(row,"Verifica indirizzo",delegate{BrowserSearch.Open(Path.Combine(WebModule(),"check.html"));},true);
+        Btn(row,"Apri estensione di collaudo",delegate{BrowserSearch.Open(WebModule());},false);
     }
 }

@@ -49,8 +49,14 @@ static class BrowserSearch {
         return Start + "&q=" + Uri.EscapeDataString(text.Trim());
     }
 
+    /// <summary>
+    /// Opens an address or a file with the user's browser or file manager. Mono on Linux (6.6 and
+    /// later) no longer hands such a name to xdg-open under UseShellExecute, so there xdg-open,
+    /// which honours BROWSER, is started directly.
+    /// </summary>
     internal static void Open(string address) {
-        using (Process.Start(new ProcessStartInfo(address) { UseShellExecute = true })) { }
+        var start = Environment.OSVersion.Platform == PlatformID.Win32NT ? new ProcessStartInfo(address) { UseShellExecute = true } : new ProcessStartInfo("xdg-open", "\"" + address + "\"") { UseShellExecute = false };
+        using (Process.Start(start)) { }
     }
 
     internal static void StartPage() { Open(Start); }

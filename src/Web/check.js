@@ -24,7 +24,7 @@ function phishingSigns(address) {
     if (end >= 2 && labels[end].length === 2 && ["co", "com", "net", "org", "gov", "ac", "edu"].indexOf(labels[end - 1]) >= 0) end--;
     var name = labels[end - 1] || "";
     BRANDS.forEach(function (brand) {
-      if (name !== brand && labels.slice(0, Math.max(end - 1, 0)).some(function (l) { return l.indexOf(brand) >= 0; }))
+      if (name !== brand && labels.slice(0, Math.max(end - 1, 0)).some(function (l) { return new RegExp("(^|[^a-z])" + brand + "([^a-z]|$)").test(l); }))
         signs.push("Il nome «" + brand + "» compare in un sottodominio di un altro dominio (" + labels.slice(end - 1).join(".") + ").");
     });
     if (labels.length > 4) signs.push("Troppi sottodomini (" + labels.length + " livelli) nel nome del sito.");
