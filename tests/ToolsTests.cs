@@ -30,7 +30,8 @@ public class ToolsTests
         string settings = Path.Combine(App.Data, "servizi.json"), saved = File.Exists(settings) ? File.ReadAllText(settings) : null;
         try
         {
-            App.Save(settings, "{\"pwned\":\"http://127.0.0.1:" + port + "/\"}");
+            var services = App.Load(settings); services["pwned"] = "http://127.0.0.1:" + port + "/";
+            App.Save(settings, App.Json().Serialize(services));
             reply = "0018A45C4D1DEF81644B54AB7F969B88D65:1\r\n1E4C9B93F3F0682250B6CF8331B7EE68FD8:3861493\r\n011053FD0102E94D6AE2F8B83D76FAF94F6:0";
             Assert.Equal(3861493L, ExposureCheck.Lookup(hash));
             // A padding line with the hash's own suffix and count 0 is absent, like a missing line.
