@@ -102,7 +102,8 @@ internal sealed class InputFrame : Panel {
 internal sealed class ThunderbirdInbox {
  internal sealed class Stamp {
   internal long Length;internal long Modified;internal long Created;
-  internal Stamp(string path){var info=new FileInfo(path);Length=info.Length;Modified=info.LastWriteTimeUtc.Ticks;Created=info.CreationTimeUtc.Ticks;}
+  // Off Windows the runtime gives the inode change time as creation time, which every append moves.
+  internal Stamp(string path){var info=new FileInfo(path);Length=info.Length;Modified=info.LastWriteTimeUtc.Ticks;Created=StorageVolumes.IsWindows?info.CreationTimeUtc.Ticks:0;}
   internal bool Same(Stamp other){return other!=null&&Length==other.Length&&Modified==other.Modified&&Created==other.Created;}
  }
  readonly Dictionary<string,Stamp> checkedFiles=new Dictionary<string,Stamp>(StringComparer.OrdinalIgnoreCase);
