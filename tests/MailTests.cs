@@ -108,4 +108,31 @@ public class MailTests : IDisposable
         Assert.DoesNotContain(App.Profile, report);
         Assert.Contains("\nNessun nuovo contenuto locale da analizzare.", OutlookInbox.Read(() => outlook, CancellationToken.None, new ScanProgress(), cache));
     }
+
+    [Fact]
+    public void GuardAlertsOnANewDownloadThenDrains()
+    {
+        string downloads = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads"), file = Path.Combine(downloads, "fattura-" + Guid.NewGuid().ToString("N") + ".bin");
+        string[] kept = { Path.Combine(App.Profile, "ultimo-avviso-email.txt"), MailGuard.ResultPath, MailGuard.LogPath };
+        var before = kept.Select(p => File.Exists(p) ? File.ReadAllBytes(p) : null).ToArray();
+        bool made = !Directory.Exists(downloads); string message = null; var raised = new ManualResetEventSlim();
+        try
+        {
+            using (var guard = new MailGuard((title, text) => { message = text; raised.Set(); }))
+            {
+                guard.Start(); Thread.Sleep(1000);
+                Directory.CreateDirectory(downloads); File.WriteAllBytes(file, payload);
+                Assert.True(raised.Wait(30000));
+                Assert.Contains(file + ": allegato.bin.UNOFFICIAL FOUND", message);
+                Assert.Contains(file + ": allegato.bin.UNOFFICIAL FOUND", File.ReadAllText(kept[0]));
+                Assert.Contains("Download · Riscontri da verificare", App.Tail(MailGuard.LogPath, 1)[0]);
+                Assert.True(SpinWait.SpinUntil(() => guard.Drain(true), 5000));
+            }
+        }
+        finally
+        {
+            File.Delete(file); if (made) Directory.Delete(downloads, true);
+            for (int i = 0; i < kept.Length; i++) if (before[i] == null) File.Delete(kept[i]); else File.WriteAllBytes(kept[i], before[i]);
+        }
+    }
 }
