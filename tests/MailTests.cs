@@ -59,7 +59,7 @@ public class MailTests : IDisposable
     [Fact]
     public void ThunderbirdChecksOnlyTheAppendedTail()
     {
-        File.WriteAllText(Path.Combine(dir, "profiles.ini"), "[General]\nStartWithLastProfile=1\n\n[Profile0]\nName=default\nIsRelative=1\nPath=Profiles/abc.default\n");
+        File.WriteAllText(Path.Combine(dir, "profiles.ini"), "[General]\nVersion=2\n\n[Profile0]\nPath=Profiles/abc.default\n");
         string inbox = Path.Combine(dir, "Profiles", "abc.default", "ImapMail", "imap.example.com", "INBOX");
         Directory.CreateDirectory(Path.GetDirectoryName(inbox));
         File.WriteAllText(inbox, Message("a@example.com", "fattura", payload));
@@ -72,35 +72,25 @@ public class MailTests : IDisposable
         Assert.DoesNotContain("FOUND", tail);
     }
 
-    // Plain objects answering the members OutlookInbox calls on Outlook's.
+    // Plain objects answering the members OutlookInbox calls on Outlook's: session, namespace and
+    // lists are Items, a store is also its inbox.
     public class Items
     {
         readonly object[] items; public Items(params object[] items) { this.items = items; }
         public int Count { get { return items.Length; } }
         public object Item(int index) { return items[index - 1]; }
         public void Sort(string key, bool descending) { }
-        public object GetNamespace(string kind) { return this; }
+        public Items GetNamespace(string kind) { return this; }
         public Items Stores { get { return this; } }
     }
-    public class Store { public string StoreID { get { return "archivio"; } } public Items Inbox; public Store GetDefaultFolder(int kind) { return this; } public Items Items { get { return Inbox; } } }
-    public class Mail
-    {
-        public int Class { get { return 43; } }
-        public DateTime ReceivedTime { get; set; }
-        public string EntryID { get; set; } public string Subject { get; set; } public string HTMLBody { get { return ""; } } public string Body { get { return "Testo"; } }
-        public Items Attachments { get; set; }
-    }
-    public class Attachment
-    {
-        public byte[] Data; public long Size { get { return Data.Length; } } public string FileName { get { return "fattura.bin"; } }
-        public void SaveAsFile(string path) { File.WriteAllBytes(path, Data); }
-    }
+    public class Store { public string StoreID { get { return "s"; } } public Items Items { get; set; } public Store GetDefaultFolder(int kind) { return this; } }
+    public class Mail { public int Class { get { return 43; } } public DateTime ReceivedTime { get; set; } public string EntryID { get; set; } public string Subject { get; set; } public string HTMLBody { get; set; } public Items Attachments { get; set; } }
+    public class Attachment { public byte[] Data; public long Size { get { return Data.Length; } } public string FileName { get { return "fattura.bin"; } } public void SaveAsFile(string path) { File.WriteAllBytes(path, Data); } }
 
     [Fact]
     public void OutlookReportsAnAttachmentAndRemembersCheckedMessages()
     {
-        var mail = new Mail { ReceivedTime = DateTime.Now, EntryID = "m1", Subject = "Fattura", Attachments = new Items(new Attachment { Data = payload }) };
-        var outlook = new Items(new Store { Inbox = new Items(mail) });
+        var outlook = new Items(new Store { Items = new Items(new Mail { ReceivedTime = DateTime.Now, EntryID = "m1", Subject = "Fattura", HTMLBody = "<p>Ciao</p>", Attachments = new Items(new Attachment { Data = payload }) }) });
         var cache = new OutlookInbox.Cache();
         string report = OutlookInbox.Read(() => outlook, CancellationToken.None, new ScanProgress(), cache);
         Assert.Contains("\nmsg-01-01-all-01.scan: allegato.bin.UNOFFICIAL FOUND", report);
