@@ -105,7 +105,7 @@ sealed class MailGuard : IDisposable {
                         }
                         lock (gate) state = "Protezione email attiva · Download, Outlook classico e Thunderbird · ultimo giro alle " + DateTime.Now.ToString("HH:mm:ss") + ".";
                     }
-                } catch (OperationCanceledException) { return; } catch (Exception ex) { App.Log(LogPath, "Protezione email · " + ex.Message); }
+                } catch (OperationCanceledException) { return; } catch (Exception ex) { try { App.Log(LogPath, "Protezione email · " + ex.Message); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
                 stop.Token.WaitHandle.WaitOne(DownloadRound);
             }
         } finally { lock (gate) { busy = false; current = null; } }
@@ -113,11 +113,12 @@ sealed class MailGuard : IDisposable {
 
     static Dictionary<string, ThunderbirdInbox.Stamp> Listing(string dir) {
         var files = new Dictionary<string, ThunderbirdInbox.Stamp>(StringComparer.OrdinalIgnoreCase);
-        if (!Directory.Exists(dir)) return files;
-        foreach (string file in Directory.EnumerateFiles(dir)) {
-            try { if ((File.GetAttributes(file) & FileAttributes.ReparsePoint) == 0) files[file] = new ThunderbirdInbox.Stamp(file); }
-            catch (IOException) { } catch (UnauthorizedAccessException) { }
-        }
+        try {
+            if (Directory.Exists(dir)) foreach (string file in Directory.EnumerateFiles(dir)) {
+                try { if ((File.GetAttributes(file) & FileAttributes.ReparsePoint) == 0) files[file] = new ThunderbirdInbox.Stamp(file); }
+                catch (IOException) { } catch (UnauthorizedAccessException) { }
+            }
+        } catch (IOException) { } catch (UnauthorizedAccessException) { }
         return files;
     }
 
