@@ -87,28 +87,26 @@ sealed class MailGuard : IDisposable {
         DateTime nextInbox = DateTime.UtcNow;
         // Files already there at start are not new.
         known = Listing(downloads);
-        try {
-            while (!stop.IsCancellationRequested) {
-                try {
-                    if (App.Paused()) {
-                        // Like the monitor, files saved during a pause are never checked.
-                        lock (gate) { waiting.Clear(); state = "Protezione email in pausa con il monitor."; }
-                        known = Listing(downloads);
-                    } else {
-                        Downloads(downloads);
-                        bool inboxes; lock (gate) inboxes = !draining && DateTime.UtcNow >= nextInbox;
-                        if (inboxes) {
-                            Check("Outlook classico", delegate (ScanProgress p) { return OutlookInbox.Scan(stop.Token, p, outlook); });
-                            // No folder means no Thunderbird on this computer.
-                            if (Directory.Exists(thunderbirdRoot)) Check("Thunderbird", delegate (ScanProgress p) { return thunderbird.Scan(thunderbirdRoot, stop.Token, p); });
-                            nextInbox = DateTime.UtcNow + InboxRound;
-                        }
-                        lock (gate) state = "Protezione email attiva · Download, Outlook classico e Thunderbird · ultimo giro alle " + DateTime.Now.ToString("HH:mm:ss") + ".";
+        while (!stop.IsCancellationRequested) {
+            try {
+                if (App.Paused()) {
+                    // Like the monitor, files saved during a pause are never checked.
+                    lock (gate) { waiting.Clear(); state = "Protezione email in pausa con il monitor."; }
+                    known = Listing(downloads);
+                } else {
+                    Downloads(downloads);
+                    bool inboxes; lock (gate) inboxes = !draining && DateTime.UtcNow >= nextInbox;
+                    if (inboxes) {
+                        Check("Outlook classico", delegate (ScanProgress p) { return OutlookInbox.Scan(stop.Token, p, outlook); });
+                        // No folder means no Thunderbird on this computer.
+                        if (Directory.Exists(thunderbirdRoot)) Check("Thunderbird", delegate (ScanProgress p) { return thunderbird.Scan(thunderbirdRoot, stop.Token, p); });
+                        nextInbox = DateTime.UtcNow + InboxRound;
                     }
-                } catch (OperationCanceledException) { return; } catch (Exception ex) { try { App.Log(LogPath, "Protezione email · " + ex.Message); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
-                stop.Token.WaitHandle.WaitOne(DownloadRound);
-            }
-        } finally { lock (gate) { busy = false; current = null; } }
+                    lock (gate) state = "Protezione email attiva · Download, Outlook classico e Thunderbird · ultimo giro alle " + DateTime.Now.ToString("HH:mm:ss") + ".";
+                }
+            } catch (OperationCanceledException) { return; } catch (Exception ex) { try { App.Log(LogPath, "Protezione email · " + ex.Message); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
+            stop.Token.WaitHandle.WaitOne(DownloadRound);
+        }
     }
 
     static Dictionary<string, ThunderbirdInbox.Stamp> Listing(string dir) {
