@@ -240,9 +240,8 @@ internal sealed class Dashboard : Form {
     private void ClearPage(){cards.Clear();buttonRows.Clear();scanPhase=scanDetail=null;scanBar=null;mailStatus=null;feedback=null;output=null;while(pages.Controls.Count>0){Control c=pages.Controls[0];pages.Controls.RemoveAt(0);c.Dispose();}}
     private void Open(string name){
         // Without an active, paid or trial licence, every page except the listed ones is
-        // redirected to Licenza. The exception is a compatibility file containing exactly
-        // "legacy".
-        if(name!="Panoramica"&&name!="Licenza"&&name!="Conferma licenza"&&name!="Attività"&&name!="Aggiornamenti"&&!license.Active&&!LicenseAccess.PaidAllowed&&!TrialAccess.Allowed&&App.Read(Path.Combine(App.Data,"compatibilita-licenze.txt"),"").Trim()!="legacy")name="Licenza";
+        // redirected to Licenza.
+        if(name!="Panoramica"&&name!="Licenza"&&name!="Conferma licenza"&&name!="Attività"&&name!="Aggiornamenti"&&!license.Active&&!LicenseAccess.PaidAllowed&&!TrialAccess.Allowed)name="Licenza";
         page=name;canvas.Page=name;canvas.Invalidate();
         // The home page is drawn by the canvas, so the detail panel is hidden and nothing is
         // rebuilt.

@@ -1,0 +1,97 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+
+public class LicenseTests
+{
+    // A listener on 127.0.0.1 that answers every request with the given status and body and
+    // keeps the request bodies it received.
+    static string Serve(int status, string body, List<string> received, out HttpListener listener)
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start();
+        string url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/"; probe.Stop();
+        var server = new HttpListener(); server.Prefixes.Add(url); server.Start(); listener = server;
+        new Thread(() => {
+            try {
+                while (true) {
+                    var context = server.GetContext();
+                    using (var reader = new StreamReader(context.Request.InputStream)) lock (received) received.Add(reader.ReadToEnd());
+                    byte[] bytes = App.Utf.GetBytes(body); context.Response.StatusCode = status;
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length); context.Response.Close();
+                }
+            } catch (Exception) { }
+        }) { IsBackground = true }.Start();
+        return url;
+    }
+
+    // Runs the body with the user's licence settings, the machine-wide record and the extra
+    // definitions put back afterwards.
+    static void Keeping(Action body)
+    {
+        var files = new[] { License.Settings, License.Record, Path.Combine(App.Profile, "definitions.json"), Path.Combine(App.Profile, "rilevamenti-locali.log") };
+        var saved = new Dictionary<string, string>();
+        foreach (string f in files) { if (File.Exists(f)) saved[f] = File.ReadAllText(f); File.Delete(f); }
+        try { body(); }
+        finally { foreach (string f in files) { File.Delete(f); if (saved.ContainsKey(f)) File.WriteAllText(f, saved[f]); } }
+    }
+
+    [Fact]
+    public void RefusalsShowTheServerTextAndKeepTheGateShut() => Keeping(() =>
+    {
+        var received = new List<string>(); HttpListener listener;
+        string url = Serve(403, "{\"ok\":false,\"message\":\"Codice respinto dal collaudo\"}", received, out listener);
+        try
+        {
+            var license = new License();
+            Assert.Contains("non configurato", Assert.Throws<ArgumentException>(() => license.Call(true, "1234567812345678")).Message);
+            license.Addresses("http://renverio.invalid/", "");
+            Assert.Contains("HTTPS", Assert.Throws<ArgumentException>(() => license.Call(true, "1234567812345678")).Message);
+            license.Addresses(url, "");
+            Assert.Contains("16 cifre", Assert.Throws<ArgumentException>(() => license.Call(true, "12345678123456")).Message);
+            Assert.Throws<ArgumentException>(() => license.Call(true, "123456781234567a"));
+            Assert.Empty(received);
+            Assert.EndsWith("Codice respinto dal collaudo", Assert.Throws<IOException>(() => license.Call(true, "1234 5678 1234 5678")).Message);
+            Assert.Contains("\"code\":\"1234567812345678\"", received[0]);
+            Assert.False(license.Active);
+            Assert.False(license.Values.ContainsKey("license_confirmation"));
+            Assert.StartsWith("Nessuna licenza confermata", license.Receipt(true));
+            Assert.Contains("Nessuna licenza confermata", File.ReadAllText(Path.Combine(App.Profile, "conferma-attivazione.html")));
+            Assert.Equal(url, new License().Values["license_server"]);
+
+            Assert.EndsWith("Codice respinto dal collaudo", Assert.Throws<IOException>(() => TrialAccess.Refresh(true)).Message);
+            Assert.Contains("\"action\":\"trial_start\"", received[1]);
+            Assert.False(TrialAccess.Allowed);
+            Assert.EndsWith("Codice respinto dal collaudo", TrialAccess.Message);
+
+            // A machine-wide record alone opens nothing: the server is asked and refuses.
+            App.Save(License.Record, "{\"license_server\":\"" + url + "\",\"code\":\"1234567812345678\"}");
+            Assert.False(LicenseAccess.PaidAllowed);
+            Assert.Contains("\"action\":\"verify\"", received[2]);
+        }
+        finally { listener.Stop(); File.Delete(Path.Combine(App.Profile, "conferma-attivazione.html")); }
+    });
+
+    [Fact]
+    public void ExtraHashesAreStoredAndReportedByTheScan() => Keeping(() =>
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "firme-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        string sample = Path.Combine(folder, "campione.exe"); File.WriteAllText(sample, "campione firme aggiuntive");
+        string hash = App.Hash(sample);
+        HttpListener listener;
+        string url = Serve(200, "{\"hashes\":[\"" + hash.ToUpperInvariant() + "\",\"" + hash + "\",\"non-valida\",42]}", new List<string>(), out listener);
+        try
+        {
+            var license = new License();
+            license.Addresses("", url + "firme.json");
+            Assert.Equal("Firme aggiuntive aggiornate · 1 impronte SHA-256 · scartate 2 voci non valide.", license.Extra());
+            Assert.Equal(new[] { hash }, Scanning.Hashes(App.Profile));
+            Assert.Contains(sample + " · Hash presente nelle definizioni aggiuntive", Scanning.Manual(folder, () => false, new ScanProgress()));
+        }
+        finally { listener.Stop(); Directory.Delete(folder, true); }
+    });
+}
