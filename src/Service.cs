@@ -37,6 +37,7 @@ sealed class SecurityService : ServiceBase {
     internal const string Pipe = Provision.Name;
     static readonly string log = Path.Combine(App.Data, "servizio.log"), pause = Path.Combine(App.Data, "pausa.txt"), updateState = Path.Combine(App.Data, "aggiornamento.txt"), maintenanceMarker = Path.Combine(App.Data, "giorno-punto-ripristino.txt");
     readonly CancellationTokenSource stop = new CancellationTokenSource();
+    readonly Dictionary<string, string> failures = new Dictionary<string, string>();
     int updating; bool? signatures;
     Process monitor, scan; FolderWatch watch; string watchFailed;
 
@@ -147,24 +148,24 @@ sealed class SecurityService : ServiceBase {
         while (!stop.IsCancellationRequested) {
             DateTime now = DateTime.UtcNow;
             // A monitor that keeps failing is started again at most once a minute.
-            try {
+            Step("Avvio monitor", delegate {
                 if (monitor != null && monitor.HasExited) { App.Log(log, "Monitor terminato · codice " + monitor.ExitCode); monitor.Dispose(); monitor = null; }
                 if (monitor == null && now - monitorStart >= TimeSpan.FromMinutes(1)) { monitorStart = now; monitor = Child("--monitor"); }
-            } catch (Exception ex) { App.Log(log, "Avvio monitor · " + ex.Message); }
-            try { Watch(); } catch (Exception ex) { App.Log(log, "Sorveglianza cartella · " + ex.Message); }
+            });
+            Step("Sorveglianza cartella", Watch);
             if (now >= nextUpdate) { nextUpdate = now.AddHours(6); Task.Run(new Action(Update)); }
             if (now >= nextMinute) {
                 nextMinute = now.AddMinutes(1);
-                try {
-                    // A failed scheduled scan is retried after an hour.
+                // A failed scheduled scan is retried after an hour.
+                Step("Scansione pianificata", delegate {
                     if (scan != null && scan.HasExited) { if (scan.ExitCode != 0) nextScan = now.AddHours(1); scan.Dispose(); scan = null; }
                     if (scan == null && now >= nextScan && ServerScanning.Due()) scan = Child("--scheduled-scan");
-                } catch (Exception ex) { App.Log(log, "Scansione pianificata · " + ex.Message); }
-                try {
-                    // The maintenance run decides itself whether a restore point was asked for.
+                });
+                // The maintenance run decides itself whether a restore point was asked for.
+                Step("Manutenzione cartella", delegate {
                     if (FolderProtection.Folder != "" && FolderProtection.Due(maintenanceMarker, DateTime.Now)) { FolderProtection.Mark(maintenanceMarker, DateTime.Now); Child("--folder-maintenance").Dispose(); }
-                } catch (Exception ex) { App.Log(log, "Manutenzione cartella · " + ex.Message); }
-                try { TechnicianAlerts.Deliver(); } catch (Exception ex) { App.Log(log, "Avvisi al tecnico · " + ex.Message); }
+                });
+                Step("Avvisi al tecnico", TechnicianAlerts.Deliver);
             }
             stop.Token.WaitHandle.WaitOne(5000);
         }
@@ -172,14 +173,26 @@ sealed class SecurityService : ServiceBase {
     }
 
     /// <summary>
-    /// Follows the configured folder. A watch that cannot start or breaks is recorded as 2103 once
-    /// and tried again on the next round.
+    /// A step that fails the same way again is not logged again, so a lasting fault leaves one line.
+    /// </summary>
+    void Step(string name, Action action) {
+        string last;
+        try { action(); failures.Remove(name); }
+        catch (Exception ex) { if (!failures.TryGetValue(name, out last) || last != ex.Message) App.Log(log, name + " · " + ex.Message); failures[name] = ex.Message; }
+    }
+
+    /// <summary>
+    /// Follows the configured folder. A watch that breaks, loses its folder or cannot start is
+    /// recorded as 2103 once and tried again on the next round.
     /// </summary>
     void Watch() {
         string folder = FolderProtection.Folder;
-        if (watch != null && (watch.Broken || watch.Folder != folder)) { watch.Dispose(); watch = null; }
+        if (watch != null && (watch.Broken || watch.Folder != folder || !Directory.Exists(folder))) { if (watch.Broken) watchFailed = folder; watch.Dispose(); watch = null; }
         if (watch != null || folder == "") { if (folder == "") watchFailed = null; return; }
-        try { watch = new FolderWatch(folder); watchFailed = null; }
+        try {
+            if (!Directory.Exists(folder)) throw new DirectoryNotFoundException("cartella non raggiungibile.");
+            watch = new FolderWatch(folder); watchFailed = null;
+        }
         catch (Exception ex) {
             if (watchFailed != folder) FolderProtection.Record("Sorveglianza cartella interrotta · " + folder + " · " + ex.Message, 2103, EventLogEntryType.Warning);
             watchFailed = folder;
