@@ -107,23 +107,23 @@ sealed class SecurityService : ServiceBase {
             FolderProtection.Record("Protezione riattivata.", 2110, EventLogEntryType.Information);
             return "Protezione riattivata.";
         }
-        if (command == "update") {
-            if (Volatile.Read(ref updating) == 1) return "Aggiornamento già in corso.";
-            Task.Run(new Action(Update));
-            return "Controllo aggiornamenti avviato.";
-        }
+        if (command == "update") return StartUpdate() ? "Controllo aggiornamenti avviato." : "Aggiornamento già in corso.";
         return "Comando non riconosciuto.";
     }
 
     /// <summary>
-    /// Runs --update as a child. aggiornamento.txt is empty while it runs and then holds OK or
-    /// ERRORE, which the window polls.
+    /// Runs --update as a child unless one runs. aggiornamento.txt is emptied before the reply, so
+    /// the window never reads an earlier outcome, and then holds OK or ERRORE.
     /// </summary>
+    bool StartUpdate() {
+        if (Interlocked.Exchange(ref updating, 1) == 1) return false;
+        try { App.Save(updateState, ""); } catch (Exception) { Volatile.Write(ref updating, 0); throw; }
+        Task.Run(new Action(Update));
+        return true;
+    }
     void Update() {
-        if (Interlocked.Exchange(ref updating, 1) == 1) return;
         bool ok = false;
         try {
-            App.Save(updateState, "");
             using (var child = Child("--update")) {
                 // A hung download is ended after an hour so later updates are not blocked.
                 if (!child.WaitForExit(3600000)) child.Kill();
@@ -153,7 +153,7 @@ sealed class SecurityService : ServiceBase {
                 if (monitor == null && now - monitorStart >= TimeSpan.FromMinutes(1)) { monitorStart = now; monitor = Child("--monitor"); }
             });
             Step("Sorveglianza cartella", Watch);
-            if (now >= nextUpdate) { nextUpdate = now.AddHours(6); Task.Run(new Action(Update)); }
+            if (now >= nextUpdate) { nextUpdate = now.AddHours(6); Step("Aggiornamento firme", delegate { StartUpdate(); }); }
             if (now >= nextMinute) {
                 nextMinute = now.AddMinutes(1);
                 // A failed scheduled scan is retried after an hour.
