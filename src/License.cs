@@ -70,7 +70,7 @@ sealed class License {
         var hashes = all.Where(h => Regex.IsMatch(h, "^[0-9a-fA-F]{64}$")).Select(h => h.ToLowerInvariant()).Distinct().ToList();
         App.Save(Path.Combine(App.Profile, "definitions.json"), App.Json().Serialize(new Dictionary<string, object> { { "hashes", hashes } }));
         int skipped = all.Count(h => !Regex.IsMatch(h, "^[0-9a-fA-F]{64}$"));
-        return "Firme aggiuntive aggiornate · " + hashes.Count + " impronte SHA-256" + (skipped > 0 ? " · scartate " + skipped + " voci non valide" : "") + ".";
+        return "Firme aggiuntive aggiornate · impronte SHA-256: " + hashes.Count + (skipped > 0 ? " · voci non valide scartate: " + skipped : "");
     }
 
     /// <summary>

@@ -28,11 +28,11 @@ public class LicenseTests
         return url;
     }
 
-    // Runs the body with the user's licence settings, the machine-wide record and the extra
-    // definitions put back afterwards.
+    // Runs the body with the licence files, the extra definitions and the detection log put back
+    // afterwards.
     static void Keeping(Action body)
     {
-        var files = new[] { License.Settings, License.Record, Path.Combine(App.Profile, "definitions.json"), Path.Combine(App.Profile, "rilevamenti-locali.log") };
+        var files = new[] { License.Settings, License.Record, Path.Combine(App.Profile, "definitions.json"), Path.Combine(App.Profile, "rilevamenti-locali.log"), Path.Combine(App.Profile, "conferma-attivazione.html") };
         var saved = new Dictionary<string, string>();
         foreach (string f in files) { if (File.Exists(f)) saved[f] = File.ReadAllText(f); File.Delete(f); }
         try { body(); }
@@ -72,7 +72,7 @@ public class LicenseTests
             Assert.False(LicenseAccess.PaidAllowed);
             Assert.Contains("\"action\":\"verify\"", received[2]);
         }
-        finally { listener.Stop(); File.Delete(Path.Combine(App.Profile, "conferma-attivazione.html")); }
+        finally { listener.Stop(); }
     });
 
     [Fact]
@@ -88,7 +88,7 @@ public class LicenseTests
         {
             var license = new License();
             license.Addresses("", url + "firme.json");
-            Assert.Equal("Firme aggiuntive aggiornate · 1 impronte SHA-256 · scartate 2 voci non valide.", license.Extra());
+            Assert.Equal("Firme aggiuntive aggiornate · impronte SHA-256: 1 · voci non valide scartate: 2", license.Extra());
             Assert.Equal(new[] { hash }, Scanning.Hashes(App.Profile));
             Assert.Contains(sample + " · Hash presente nelle definizioni aggiuntive", Scanning.Manual(folder, () => false, new ScanProgress()));
         }
