@@ -229,7 +229,8 @@ internal sealed class Dashboard : Form {
             // The page is read before Open changes it. An update check starts only when the button
             // is pressed from the home page.
             case "update":bool atHome=page=="Panoramica";Open("Aggiornamenti");if(atHome)CheckUpdate();break;
-            case "scan":Open("Scansioni");Scan(Path.GetPathRoot(Environment.SystemDirectory),"Scansione disco");break;
+            // Open sends a user without a licence to Licenza; the scan starts only where Scansioni opened.
+            case "scan":Open("Scansioni");if(page=="Scansioni")Scan(Path.GetPathRoot(Environment.SystemDirectory),"Scansione disco");break;
         }
     }
     /// <summary>
@@ -699,7 +700,7 @@ internal sealed class Dashboard : Form {
             if(!Enumerable.Any(accepted,delegate(KeyValuePair<DataDevice,bool> r){return r.Key==target&&r.Value==quick;}))accepted.Enqueue(new KeyValuePair<DataDevice,bool>(target,quick));
             SetNote("Scansione in attesa che la protezione sia disponibile.");return;
         }
-        ShowApp();Open("Scansioni");activeMedia=target;
+        ShowApp();Open("Scansioni");if(page!="Scansioni")return;activeMedia=target;
         string mode=quick?"rapida":"approfondita";
         Scan("Scansione "+mode+" periferica · "+target.Label,delegate(CancellationToken token,ScanProgress progress){
             Func<bool> stop=delegate{return token.IsCancellationRequested||target.Removed;};
