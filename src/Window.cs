@@ -41,7 +41,14 @@ sealed class CanvasView : Control {
         return found;
     }
     protected override void OnMouseDown(MouseEventArgs e) { base.OnMouseDown(e); if (e.Button == MouseButtons.Left && Hit(e.Location) == "title" && DragTitle != null) DragTitle(); }
-    protected override void OnMouseClick(MouseEventArgs e) { base.OnMouseClick(e); string key = Hit(e.Location); if (e.Button == MouseButtons.Left && key != null && key != "title" && SelectItem != null) SelectItem(key); }
+    /// <summary>
+    /// A failing action shows its message and leaves the window open.
+    /// </summary>
+    protected override void OnMouseClick(MouseEventArgs e) {
+        base.OnMouseClick(e); string key = Hit(e.Location);
+        if (e.Button != MouseButtons.Left || key == null || key == "title" || SelectItem == null) return;
+        try { SelectItem(key); } catch (Exception ex) { MessageBox.Show(ex.Message, App.Name, MessageBoxButtons.OK, MessageBoxIcon.Error); }
+    }
     protected override void OnMouseMove(MouseEventArgs e) { base.OnMouseMove(e); string key = Hit(e.Location); Cursor = key != null && key != "title" ? Cursors.Hand : Cursors.Default; }
     protected override void OnPaint(PaintEventArgs e) {
         Graphics g = e.Graphics; int[] size = LayoutMap["size"]; string page = Page ?? "Panoramica";
