@@ -229,7 +229,8 @@ internal sealed class Dashboard : Form {
             // The page is read before Open changes it. An update check starts only when the button
             // is pressed from the home page.
             case "update":bool atHome=page=="Panoramica";Open("Aggiornamenti");if(atHome)CheckUpdate();break;
-            case "scan":Open("Scansioni");Scan(Path.GetPathRoot(Environment.SystemDirectory),"Scansione disco");break;
+            // Open sends a user without a licence to Licenza; the scan starts only where Scansioni opened.
+            case "scan":Open("Scansioni");if(page=="Scansioni")Scan(Path.GetPathRoot(Environment.SystemDirectory),"Scansione disco");break;
         }
     }
     /// <summary>
@@ -240,9 +241,8 @@ internal sealed class Dashboard : Form {
     private void ClearPage(){cards.Clear();buttonRows.Clear();scanPhase=scanDetail=null;scanBar=null;mailStatus=null;feedback=null;output=null;while(pages.Controls.Count>0){Control c=pages.Controls[0];pages.Controls.RemoveAt(0);c.Dispose();}}
     private void Open(string name){
         // Without an active, paid or trial licence, every page except the listed ones is
-        // redirected to Licenza. The exception is a compatibility file containing exactly
-        // "legacy".
-        if(name!="Panoramica"&&name!="Licenza"&&name!="Conferma licenza"&&name!="Attività"&&name!="Aggiornamenti"&&!license.Active&&!LicenseAccess.PaidAllowed&&!TrialAccess.Allowed&&App.Read(Path.Combine(App.Data,"compatibilita-licenze.txt"),"").Trim()!="legacy")name="Licenza";
+        // redirected to Licenza.
+        if(name!="Panoramica"&&name!="Licenza"&&name!="Conferma licenza"&&name!="Attività"&&name!="Aggiornamenti"&&!license.Active&&!LicenseAccess.PaidAllowed&&!TrialAccess.Allowed)name="Licenza";
         page=name;canvas.Page=name;canvas.Invalidate();
         // The home page is drawn by the canvas, so the detail panel is hidden and nothing is
         // rebuilt.
@@ -699,7 +699,7 @@ internal sealed class Dashboard : Form {
             if(!Enumerable.Any(accepted,delegate(KeyValuePair<DataDevice,bool> r){return r.Key==target&&r.Value==quick;}))accepted.Enqueue(new KeyValuePair<DataDevice,bool>(target,quick));
             SetNote("Scansione in attesa che la protezione sia disponibile.");return;
         }
-        ShowApp();Open("Scansioni");activeMedia=target;
+        ShowApp();Open("Scansioni");if(page!="Scansioni")return;activeMedia=target;
         string mode=quick?"rapida":"approfondita";
         Scan("Scansione "+mode+" periferica · "+target.Label,delegate(CancellationToken token,ScanProgress progress){
             Func<bool> stop=delegate{return token.IsCancellationRequested||target.Removed;};
