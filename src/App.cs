@@ -18,6 +18,8 @@ static partial class App
     internal static readonly string Folder = Path.GetDirectoryName(Exe);
     internal static readonly string Shared = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RenveRio");
     internal static readonly string Data = Path.Combine(Shared, "SERVER");
+    /// <summary>Optional service addresses (JSON object) that point the program at other servers.</summary>
+    internal static readonly string Services = Path.Combine(Data, "servizi.json");
     internal static readonly string Profile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RenveRio", "SERVER");
     internal static readonly Encoding Utf = new UTF8Encoding(false);
 

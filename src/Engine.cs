@@ -130,7 +130,7 @@ static class RootkitCatalog {
     internal static string Update(bool force) {
         if (!force && File.Exists(Cache) && DateTime.UtcNow - File.GetLastWriteTimeUtc(Cache) < TimeSpan.FromHours(6))
             return "LOLDrivers · catalogo controllato il " + File.GetLastWriteTime(Cache).ToString("dd/MM/yyyy HH:mm") + " · impronte: " + Load().Count + " · prossimo controllo dopo 6 ore.";
-        string address = App.Str(App.Load(Path.Combine(App.Data, "servizi.json")), "loldrivers"); if (address == "") address = "https://www.loldrivers.io/api/drivers.json";
+        string address = App.Str(App.Load(App.Services), "loldrivers"); if (address == "") address = "https://www.loldrivers.io/api/drivers.json";
         string text;
         try { using (var web = new System.Net.WebClient { Encoding = App.Utf }) text = web.DownloadString(address); }
         catch (System.Net.WebException ex) { throw new IOException("catalogo non raggiungibile (" + address + ") · " + ex.Message, ex); }

@@ -155,7 +155,7 @@ static class Provision {
     /// The public channel has no address built in: it comes from "release" in App.Data/servizi.json.
     /// </summary>
     static Uri Release() {
-        string settings = Path.Combine(App.Data, "servizi.json"), address = App.Str(App.Load(settings), "release");
+        string settings = App.Services, address = App.Str(App.Load(settings), "release");
         if (address == "") throw new InvalidOperationException("Canale di rilascio non configurato: manca l’indirizzo del manifesto («release» in " + settings + ").");
         return new Uri(address);
     }

@@ -20,7 +20,7 @@ static class ExposureCheck {
     /// they count as absent.
     /// </summary>
     internal static long Lookup(string hash) {
-        string address = App.Str(App.Load(Path.Combine(App.Data, "servizi.json")), "pwned").Trim();
+        string address = App.Str(App.Load(App.Services), "pwned").Trim();
         if (address == "") address = Range;
         var request = (HttpWebRequest)WebRequest.Create(address.TrimEnd('/') + "/range/" + hash.Substring(0, 5));
         request.UserAgent = "RenveRio"; request.Headers["Add-Padding"] = "true"; request.Timeout = 10000; request.ReadWriteTimeout = 10000;

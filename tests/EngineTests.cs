@@ -71,7 +71,7 @@ public class EngineTests : IDisposable
     [Fact]
     public void DriverCatalogIsParsedKeptSixHoursAndFlagsKnownDrivers()
     {
-        string cache = Path.Combine(App.Data, "loldrivers-sha256.txt"), settings = Path.Combine(App.Data, "servizi.json");
+        string cache = Path.Combine(App.Data, "loldrivers-sha256.txt"), settings = App.Services;
         string oldCache = App.Read(cache, null), oldSettings = App.Read(settings, null); DateTime oldTime = File.GetLastWriteTimeUtc(cache);
         var free = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0); free.Start(); int port = ((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
         var server = new HttpListener(); server.Prefixes.Add("http://127.0.0.1:" + port + "/"); server.Start();

@@ -23,7 +23,7 @@ public class ProvisionTests
     [Fact]
     public void LatestComparesVersionsByNumber()
     {
-        string settings = Path.Combine(App.Data, "servizi.json"), kept = File.Exists(settings) ? File.ReadAllText(settings) : null;
+        string settings = App.Services, kept = File.Exists(settings) ? File.ReadAllText(settings) : null;
         string status = ReleaseChannel.StatusFile, keptStatus = File.Exists(status) ? File.ReadAllText(status) : null;
         string manifest = Path.Combine(Path.GetTempPath(), "manifesto-" + Guid.NewGuid().ToString("N") + ".json");
         try

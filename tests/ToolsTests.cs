@@ -27,7 +27,7 @@ public class ToolsTests
                 }
             } catch (Exception) { }
         });
-        string settings = Path.Combine(App.Data, "servizi.json"), saved = File.Exists(settings) ? File.ReadAllText(settings) : null;
+        string settings = App.Services, saved = File.Exists(settings) ? File.ReadAllText(settings) : null;
         try
         {
             var services = App.Load(settings); services["pwned"] = "http://127.0.0.1:" + port + "/";
