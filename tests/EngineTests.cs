@@ -7,39 +7,22 @@ using System.Threading;
 using Xunit;
 
 /// <summary>
-/// Runs Debian's clamscan through links in App.Folder/clamav and a one-signature database made
-/// with sigtool in App.Data's signature folder; everything written is removed afterwards.
+/// Runs Debian's clamscan on a folder holding a sample with its own signature and a clean file.
 /// </summary>
 public class EngineTests : IDisposable
 {
-    readonly string programs = Path.Combine(App.Folder, "clamav"), database = Path.Combine(App.Data, "clamav");
-    readonly string folder = Path.Combine(Path.GetTempPath(), "motore-" + Guid.NewGuid().ToString("N")), signature;
-    readonly bool linked, created;
-
-    static string Run(string program, string arguments)
-    {
-        using (var p = Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
-        { string output = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return output; }
-    }
+    readonly string folder = Path.Combine(Path.GetTempPath(), "motore-" + Guid.NewGuid().ToString("N"));
+    readonly ClamAvSample clamav;
 
     public EngineTests()
     {
-        linked = !Directory.Exists(programs); created = !Directory.Exists(database);
-        Directory.CreateDirectory(programs); Directory.CreateDirectory(database); Directory.CreateDirectory(folder);
-        foreach (var name in new[] { "clamscan", "freshclam" })
-            if (!File.Exists(Path.Combine(programs, name + ".exe"))) Run("ln", "-s /usr/bin/" + name + " " + Path.Combine(programs, name + ".exe"));
+        Directory.CreateDirectory(folder);
         File.WriteAllText(Path.Combine(folder, "campione.bin"), "campione di prova " + Guid.NewGuid());
         File.WriteAllText(Path.Combine(folder, "pulito.txt"), "niente da segnalare");
-        signature = Path.Combine(database, "prova-" + Guid.NewGuid().ToString("N") + ".hdb");
-        File.WriteAllText(signature, Run("sigtool", "--md5 " + Path.Combine(folder, "campione.bin")));
+        clamav = new ClamAvSample(Path.Combine(folder, "campione.bin"));
     }
 
-    public void Dispose()
-    {
-        File.Delete(signature); Directory.Delete(folder, true);
-        if (created && !Directory.EnumerateFileSystemEntries(database).Any()) Directory.Delete(database);
-        if (linked) Directory.Delete(programs, true);
-    }
+    public void Dispose() { clamav.Dispose(); Directory.Delete(folder, true); }
 
     [Fact]
     public void ManualScanReportsClamAvFindingThenCleanFolder()
@@ -62,7 +45,7 @@ public class EngineTests : IDisposable
     {
         // clamscan waits for a writer on a FIFO given as its file list, so only cancel ends it.
         string fifo = Path.Combine(folder, "elenco");
-        Run("mkfifo", fifo);
+        ClamAvSample.Run("mkfifo", fifo);
         var clock = Stopwatch.StartNew(); string found;
         Assert.Throws<OperationCanceledException>(() => Engine.Scan(fifo, true, () => clock.ElapsedMilliseconds > 1000, out found, false, null, false));
         Assert.InRange(clock.ElapsedMilliseconds, 1000, 8000);

@@ -7,30 +7,20 @@ using Xunit;
 
 public class MailTests : IDisposable
 {
-    readonly string dir = Path.Combine(Path.GetTempPath(), "posta-" + Guid.NewGuid().ToString("N")), signature;
-    readonly string programs = Path.Combine(App.Folder, "clamav"), database = Path.Combine(App.Data, "clamav");
-    readonly bool linked, created;
+    readonly string dir = Path.Combine(Path.GetTempPath(), "posta-" + Guid.NewGuid().ToString("N"));
     readonly byte[] payload;
+    readonly ClamAvSample clamav;
 
-    // ClamAV through links to Debian's clamscan and a signature made with sigtool from an
-    // attachment unique to this run; everything written is removed afterwards.
+    // ClamAV with a signature made from an attachment unique to this run.
     public MailTests()
     {
-        linked = !Directory.Exists(programs); created = !Directory.Exists(database);
-        Directory.CreateDirectory(programs); Directory.CreateDirectory(database); Directory.CreateDirectory(dir);
-        if (!File.Exists(Path.Combine(programs, "clamscan.exe"))) Process.Start("ln", "-s /usr/bin/clamscan " + Path.Combine(programs, "clamscan.exe")).WaitForExit();
+        Directory.CreateDirectory(dir);
         payload = System.Text.Encoding.ASCII.GetBytes(string.Concat(Enumerable.Repeat("allegato di prova " + Guid.NewGuid() + "\n", 8)));
         File.WriteAllBytes(Path.Combine(dir, "allegato.bin"), payload);
-        using (var sigtool = Process.Start(new ProcessStartInfo("sigtool", "--md5 allegato.bin") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true }))
-        { signature = Path.Combine(database, "prova-posta-" + Guid.NewGuid().ToString("N") + ".hdb"); File.WriteAllText(signature, sigtool.StandardOutput.ReadToEnd()); sigtool.WaitForExit(); }
+        clamav = new ClamAvSample(Path.Combine(dir, "allegato.bin"));
     }
 
-    public void Dispose()
-    {
-        File.Delete(signature); Directory.Delete(dir, true);
-        if (created && !Directory.EnumerateFileSystemEntries(database).Any()) Directory.Delete(database);
-        if (linked) Directory.Delete(programs, true);
-    }
+    public void Dispose() { clamav.Dispose(); Directory.Delete(dir, true); }
 
     static string Message(string from, string subject, byte[] attachment)
     {
