@@ -2,8 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Threading;
 using Xunit;
 
 /// <summary>
@@ -56,29 +54,27 @@ public class EngineTests : IDisposable
     {
         string cache = Path.Combine(App.Data, "loldrivers-sha256.txt"), settings = App.Services;
         string oldCache = App.Read(cache, null), oldSettings = App.Read(settings, null); DateTime oldTime = File.GetLastWriteTimeUtc(cache);
-        var free = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0); free.Start(); int port = ((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
-        var server = new HttpListener(); server.Prefixes.Add("http://127.0.0.1:" + port + "/"); server.Start();
-        string served = "", driver = Path.Combine(folder, "campione.sys"), other = new string('a', 64);
-        new Thread(() => { try { while (true) { var c = server.GetContext(); var b = App.Utf.GetBytes(served); c.Response.OutputStream.Write(b, 0, b.Length); c.Response.Close(); } } catch (Exception) { } }) { IsBackground = true }.Start();
+        var server = new LocalServer();
+        string driver = Path.Combine(folder, "campione.sys"), other = new string('a', 64);
         try
         {
-            var values = App.Load(settings); values["loldrivers"] = "http://127.0.0.1:" + port + "/drivers.json"; App.Save(settings, App.Json().Serialize(values));
+            var values = App.Load(settings); values["loldrivers"] = server.Url + "drivers.json"; App.Save(settings, App.Json().Serialize(values));
             File.WriteAllText(driver, "driver di prova");
             string hash = App.Hash(driver);
-            served = "[{\"Id\":\"1\",\"KnownVulnerableSamples\":[{\"SHA256\":\"" + hash.ToUpperInvariant() + "\"},{\"SHA256\":\"\"}]},{\"Id\":\"2\"},{\"KnownVulnerableSamples\":[{\"MD5\":\"x\",\"SHA256\":\"" + other + "\"}]}]";
+            server.Reply = "[{\"Id\":\"1\",\"KnownVulnerableSamples\":[{\"SHA256\":\"" + hash.ToUpperInvariant() + "\"},{\"SHA256\":\"\"}]},{\"Id\":\"2\"},{\"KnownVulnerableSamples\":[{\"MD5\":\"x\",\"SHA256\":\"" + other + "\"}]}]";
             Assert.Equal("LOLDrivers · catalogo aggiornato · impronte: 2.", RootkitCatalog.Update(true));
             Assert.Contains("campione.sys · Driver malevolo noto · LOLDrivers · SHA-256 " + hash, Scanning.Manual(folder, () => false, new ScanProgress()));
-            served = "non è JSON";
+            server.Reply = "non è JSON";
             Assert.StartsWith("LOLDrivers · catalogo controllato il ", RootkitCatalog.Update(false));
             Assert.Throws<InvalidDataException>(() => RootkitCatalog.Update(true));
             Assert.Equal(new[] { other, hash }.OrderBy(h => h, StringComparer.Ordinal), RootkitCatalog.Load().OrderBy(h => h, StringComparer.Ordinal));
             File.SetLastWriteTimeUtc(cache, DateTime.UtcNow.AddHours(-7));
-            served = "[{\"KnownVulnerableSamples\":[{\"SHA256\":\"" + other + "\"}]}]";
+            server.Reply = "[{\"KnownVulnerableSamples\":[{\"SHA256\":\"" + other + "\"}]}]";
             Assert.Equal("LOLDrivers · catalogo aggiornato · impronte: 1.", RootkitCatalog.Update(false));
         }
         finally
         {
-            server.Close();
+            server.Dispose();
             if (oldSettings == null) File.Delete(settings); else App.Save(settings, oldSettings);
             if (oldCache == null) File.Delete(cache); else { App.Save(cache, oldCache); File.SetLastWriteTimeUtc(cache, oldTime); }
         }

@@ -1,33 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading;
 using Xunit;
 
 public class LicenseTests
 {
-    // A listener on 127.0.0.1 that answers every request with the given status and body and
-    // keeps the request bodies it received.
-    static string Serve(int status, string body, List<string> received, out HttpListener listener)
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start();
-        string url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/"; probe.Stop();
-        var server = new HttpListener(); server.Prefixes.Add(url); server.Start(); listener = server;
-        new Thread(() => {
-            try {
-                while (true) {
-                    var context = server.GetContext();
-                    using (var reader = new StreamReader(context.Request.InputStream)) lock (received) received.Add(reader.ReadToEnd());
-                    byte[] bytes = App.Utf.GetBytes(body); context.Response.StatusCode = status;
-                    context.Response.OutputStream.Write(bytes, 0, bytes.Length); context.Response.Close();
-                }
-            } catch (Exception) { }
-        }) { IsBackground = true }.Start();
-        return url;
-    }
-
     // Runs the body with the licence files, the extra definitions and the detection log put back
     // afterwards.
     static void Keeping(Action body)
@@ -42,8 +19,8 @@ public class LicenseTests
     [Fact]
     public void RefusalsShowTheServerTextAndKeepTheGateShut() => Keeping(() =>
     {
-        var received = new List<string>(); HttpListener listener;
-        string url = Serve(403, "{\"ok\":false,\"message\":\"Codice respinto dal collaudo\"}", received, out listener);
+        var server = new LocalServer { Status = 403, Reply = "{\"ok\":false,\"message\":\"Codice respinto dal collaudo\"}" };
+        string url = server.Url; var received = server.Bodies;
         try
         {
             var license = new License();
@@ -72,7 +49,7 @@ public class LicenseTests
             Assert.False(LicenseAccess.PaidAllowed);
             Assert.Contains("\"action\":\"verify\"", received[2]);
         }
-        finally { listener.Stop(); }
+        finally { server.Dispose(); }
     });
 
     [Fact]
@@ -82,8 +59,8 @@ public class LicenseTests
         Directory.CreateDirectory(folder);
         string sample = Path.Combine(folder, "campione.exe"); File.WriteAllText(sample, "campione firme aggiuntive");
         string hash = App.Hash(sample);
-        HttpListener listener;
-        string url = Serve(200, "{\"hashes\":[\"" + hash.ToUpperInvariant() + "\",\"" + hash + "\",\"non-valida\",42]}", new List<string>(), out listener);
+        var server = new LocalServer { Reply = "{\"hashes\":[\"" + hash.ToUpperInvariant() + "\",\"" + hash + "\",\"non-valida\",42]}" };
+        string url = server.Url;
         try
         {
             var license = new License();
@@ -92,6 +69,6 @@ public class LicenseTests
             Assert.Equal(new[] { hash }, Scanning.Hashes(App.Profile));
             Assert.Contains(sample + " · Hash presente nelle definizioni aggiuntive", Scanning.Manual(folder, () => false, new ScanProgress()));
         }
-        finally { listener.Stop(); Directory.Delete(folder, true); }
+        finally { server.Dispose(); Directory.Delete(folder, true); }
     });
 }

@@ -2,11 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
-using System.Text;
-using System.Threading.Tasks;
 using Xunit;
 
 public class ToolsTests
@@ -16,38 +12,28 @@ public class ToolsTests
     {
         string hash = ExposureCheck.Hash("password");
         Assert.Equal("5BAA61E4C9B93F3F0682250B6CF8331B7EE68FD8", hash);
-        var tcp = new TcpListener(IPAddress.Loopback, 0); tcp.Start(); int port = ((IPEndPoint)tcp.LocalEndpoint).Port; tcp.Stop();
-        var listener = new HttpListener(); listener.Prefixes.Add("http://127.0.0.1:" + port + "/"); listener.Start();
-        var paths = new List<string>(); string reply = "";
-        Task.Run(delegate {
-            try {
-                while (true) {
-                    var context = listener.GetContext(); paths.Add(context.Request.RawUrl);
-                    byte[] body = Encoding.ASCII.GetBytes(reply); context.Response.OutputStream.Write(body, 0, body.Length); context.Response.Close();
-                }
-            } catch (Exception) { }
-        });
+        var server = new LocalServer();
         string settings = App.Services, saved = File.Exists(settings) ? File.ReadAllText(settings) : null;
         try
         {
-            var services = App.Load(settings); services["pwned"] = "http://127.0.0.1:" + port + "/";
+            var services = App.Load(settings); services["pwned"] = server.Url;
             App.Save(settings, App.Json().Serialize(services));
-            reply = "0018A45C4D1DEF81644B54AB7F969B88D65:1\r\n1E4C9B93F3F0682250B6CF8331B7EE68FD8:3861493\r\n011053FD0102E94D6AE2F8B83D76FAF94F6:0";
+            server.Reply = "0018A45C4D1DEF81644B54AB7F969B88D65:1\r\n1E4C9B93F3F0682250B6CF8331B7EE68FD8:3861493\r\n011053FD0102E94D6AE2F8B83D76FAF94F6:0";
             Assert.Equal(3861493L, ExposureCheck.Lookup(hash));
             // A padding line with the hash's own suffix and count 0 is absent, like a missing line.
-            reply = "1E4C9B93F3F0682250B6CF8331B7EE68FD8:0";
+            server.Reply = "1E4C9B93F3F0682250B6CF8331B7EE68FD8:0";
             Assert.Equal(0L, ExposureCheck.Lookup(hash));
-            reply = "0018A45C4D1DEF81644B54AB7F969B88D65:1";
+            server.Reply = "0018A45C4D1DEF81644B54AB7F969B88D65:1";
             Assert.Equal(0L, ExposureCheck.Lookup(hash));
-            reply = "<html>errore</html>";
+            server.Reply = "<html>errore</html>";
             Assert.Throws<InvalidDataException>(() => ExposureCheck.Lookup(hash));
-            Assert.All(paths, p => Assert.Equal("/range/5BAA6", p));
-            Assert.Equal(4, paths.Count);
+            Assert.All(server.Paths, p => Assert.Equal("/range/5BAA6", p));
+            Assert.Equal(4, server.Paths.Count);
         }
         finally
         {
             if (saved == null) File.Delete(settings); else File.WriteAllText(settings, saved);
-            listener.Close();
+            server.Dispose();
         }
     }
 
