@@ -91,8 +91,8 @@ static class Provision {
 
     /// <summary>
     /// Downloads the setup from the custom channel (its server certificate pinned) or from the
-    /// release manifest, refuses it unless UpdateKey's signature holds, and installs it in place
-    /// from a fresh folder.
+    /// release manifest, refuses it unless UpdateKey's signature holds, unpacks it into a fresh
+    /// folder and starts the new copy there, which installs itself in place (InPlace.Apply).
     /// </summary>
     internal static void UpdateProgram() {
         Dictionary<string, object> channel = App.Load(Channel);
@@ -110,11 +110,11 @@ static class Provision {
                     Directory.CreateDirectory(Path.GetDirectoryName(target));
                     using (Stream from = entry.Open()) using (FileStream to = File.Create(target)) from.CopyTo(to);
                 }
-            using (Process p = Process.Start(new ProcessStartInfo(Path.Combine(folder, Path.GetFileName(App.Exe)), "--upgrade-installed") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true })) {
-                string output = p.StandardOutput.ReadToEnd(); p.WaitForExit();
-                if (p.ExitCode != 0) throw new InvalidOperationException("Aggiornamento non installato · " + output.Trim());
-            }
-        } finally { if (Directory.Exists(folder)) Directory.Delete(folder, true); }
+            // This updater runs from the installed RenveRio.exe, which Windows does not let the new
+            // copy overwrite while it runs: so it starts the new copy and exits without waiting, and
+            // the unpacked folder stays for the new copy to run from.
+            using (Process.Start(new ProcessStartInfo(Path.Combine(folder, Path.GetFileName(App.Exe)), "--upgrade-installed") { UseShellExecute = false, CreateNoWindow = true })) { }
+        } catch { if (Directory.Exists(folder)) Directory.Delete(folder, true); throw; }
     }
 
     internal static bool Signed(byte[] data, byte[] signature, RSAParameters key) {
