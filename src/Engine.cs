@@ -39,7 +39,7 @@ static class Engine {
         if (cancel()) throw new OperationCanceledException();
         var info = new ProcessStartInfo(program, arguments) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = App.Utf, StandardErrorEncoding = App.Utf, WorkingDirectory = Programs };
         Process process;
-        try { process = Process.Start(info); } catch (Win32Exception ex) { throw new IOException("Impossibile avviare " + Path.GetFileName(program) + " · " + ex.Message, ex); } catch (InvalidOperationException ex) { throw new IOException("Impossibile avviare " + Path.GetFileName(program) + " · " + ex.Message, ex); }
+        try { process = Process.Start(info); } catch (Exception ex) when (ex is Win32Exception || ex is InvalidOperationException) { throw new IOException("Impossibile avviare " + Path.GetFileName(program) + " · " + ex.Message, ex); }
         using (process) {
             object gate = new object();
             var readers = new[] { process.StandardOutput, process.StandardError }.Select(delegate (StreamReader reader) {

@@ -67,9 +67,10 @@ sealed class License {
         try { document = App.Json().DeserializeObject(text) as Dictionary<string, object>; } catch (Exception) { document = null; }
         if (document == null || !document.TryGetValue("hashes", out list) || !(list is object[])) throw new IOException("Il server firme aggiuntive non ha fornito un elenco \"hashes\" valido.");
         var all = App.Items(list).Select(item => Convert.ToString(item, CultureInfo.InvariantCulture) ?? "").ToList();
-        var hashes = all.Where(h => Regex.IsMatch(h, "^[0-9a-fA-F]{64}$")).Select(h => h.ToLowerInvariant()).Distinct().ToList();
+        var valid = all.Where(h => Regex.IsMatch(h, "^[0-9a-fA-F]{64}$")).ToList();
+        var hashes = valid.Select(h => h.ToLowerInvariant()).Distinct().ToList();
         App.Save(Path.Combine(App.Profile, "definitions.json"), App.Json().Serialize(new Dictionary<string, object> { { "hashes", hashes } }));
-        int skipped = all.Count(h => !Regex.IsMatch(h, "^[0-9a-fA-F]{64}$"));
+        int skipped = all.Count - valid.Count;
         return "Firme aggiuntive aggiornate · impronte SHA-256: " + hashes.Count + (skipped > 0 ? " · voci non valide scartate: " + skipped : "");
     }
 

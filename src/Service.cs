@@ -71,7 +71,7 @@ sealed class SecurityService : ServiceBase {
                 PipeSecurity security = null;
                 // On Windows the window runs as a normal user, while the service pipe would grant
                 // others read access only.
-                if (Environment.OSVersion.Platform == PlatformID.Win32NT) {
+                if (StorageVolumes.IsWindows) {
                     security = new PipeSecurity();
                     security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
                     security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
@@ -84,7 +84,7 @@ sealed class SecurityService : ServiceBase {
                     using (connection) try {
                         string reply = Answer(new StreamReader(connection, App.Utf).ReadLine() ?? "");
                         var writer = new StreamWriter(connection, App.Utf); writer.WriteLine(reply); writer.Flush();
-                        if (Environment.OSVersion.Platform == PlatformID.Win32NT) connection.WaitForPipeDrain();
+                        if (StorageVolumes.IsWindows) connection.WaitForPipeDrain();
                     } catch (Exception ex) { App.Log(log, "Comando servizio · " + ex.Message); }
                 });
             } catch (Exception ex) { App.Log(log, "Canale comandi · " + ex.Message); stop.Token.WaitHandle.WaitOne(1000); } finally { server?.Dispose(); }

@@ -55,7 +55,7 @@ static class BrowserSearch {
     /// which honours BROWSER, is started directly.
     /// </summary>
     internal static void Open(string address) {
-        var start = Environment.OSVersion.Platform == PlatformID.Win32NT ? new ProcessStartInfo(address) { UseShellExecute = true } : new ProcessStartInfo("xdg-open", "\"" + address + "\"") { UseShellExecute = false };
+        var start = StorageVolumes.IsWindows ? new ProcessStartInfo(address) { UseShellExecute = true } : new ProcessStartInfo("xdg-open", "\"" + address + "\"") { UseShellExecute = false };
         using (Process.Start(start)) { }
     }
 
