@@ -756,7 +756,7 @@ internal sealed class Dashboard : Form {
         if(folder!="")Btn(row,"Disattiva monitor cartella",delegate{ConfigureFolder("",false);},false);
         Btn(row,"Ultimi eventi",delegate{SetReport(String.Join(Environment.NewLine,App.Tail(Path.Combine(App.Data,"protezione-cartella.log"),30)));},false);
         Btn(row,"Ultimo punto",delegate{SetReport(App.Read(FolderProtection.SnapshotReport,"Nessun punto creato da RenveRio."));},false);
-        Btn(Row(card),"Configura avvisi al tecnico",delegate{Process.Start(new ProcessStartInfo(App.Exe,"--configure-alerts"){UseShellExecute=true,Verb="runas"});},false);
+        Btn(Row(card),"Configura avvisi al tecnico",delegate{using(Process.Start(new ProcessStartInfo(App.Exe,"--configure-alerts"){UseShellExecute=true,Verb="runas"})){}},false);
         Btn(Row(card),"Rapporto pianificato",delegate{SetReport(App.Read(FolderProtection.Report,"Nessuna scansione pianificata completata."));},false);
     }
     private async void ConfigureFolder(string folder,bool snapshots){

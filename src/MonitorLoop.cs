@@ -35,7 +35,7 @@ sealed class MonitorLoop {
                 // A 64 KiB buffer lowers the chance of the watcher overflowing under bursts;
                 // overflows arrive through the Error handler.
                 if (!watchers.ContainsKey(root)) { var watcher = new FileSystemWatcher(root) { IncludeSubdirectories = true, InternalBufferSize = 65536, NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size | NotifyFilters.LastWrite };
-                    watcher.Created += Changed; watcher.Changed += Changed; watcher.Renamed += delegate (object s, RenamedEventArgs e) {Changed(s, e);}; watcher.Error += delegate (object s, ErrorEventArgs e) { App.Log(log, "Monitor volume" + " · " + e.GetException().Message); }; watcher.EnableRaisingEvents = true; watchers.Add(root, watcher); }
+                    watcher.Created += Changed; watcher.Changed += Changed; watcher.Renamed += delegate (object s, RenamedEventArgs e) {Changed(s, e);}; watcher.Error += delegate (object s, ErrorEventArgs e) { App.Log(log, "Monitor volume" + " · " + e.GetException().Message); }; try { watcher.EnableRaisingEvents = true; } catch { watcher.Dispose(); throw; } watchers.Add(root, watcher); }
             } catch (Exception ex) { App.Log(log, "Monitor volume" + " · " + ex.Message); }
         }
     }
