@@ -220,7 +220,7 @@ sealed class FolderWatch : IDisposable {
         FileSystemEventHandler change = delegate (object s, FileSystemEventArgs e) { Changed(e.FullPath, DateTime.UtcNow); };
         watcher.Created += change; watcher.Changed += change; watcher.Deleted += change;
         watcher.Error += delegate (object s, ErrorEventArgs e) { Broken = true; FolderProtection.Record("Sorveglianza cartella interrotta · " + Folder + " · " + e.GetException().Message, 2103, EventLogEntryType.Warning); };
-        watcher.EnableRaisingEvents = true;
+        try { watcher.EnableRaisingEvents = true; } catch { watcher.Dispose(); throw; }
     }
 
     internal void Renamed(DateTime now) {
