@@ -31,7 +31,7 @@ internal sealed class Dashboard : Form {
     private readonly Font small=Ink.Font(9,FontStyle.Regular);
     private readonly Timer timer;
     private readonly EventWaitHandle bring;
-    private readonly string last=Path.Combine(App.Profile,"ultima-scansione.json");
+    private readonly string lastScan=Path.Combine(App.Profile,"ultima-scansione.json");
     private readonly string history=Path.Combine(App.Profile,"events.log");
     private readonly string alerts=Path.Combine(App.Data,"realtime-alerts.log");
     private volatile string status="";
@@ -388,7 +388,7 @@ internal sealed class Dashboard : Form {
                 r.Contains("incompleta")||r.Contains("da scaricare")||r.Contains("parziale")||r.Contains("Copertura da verificare")||Regex.IsMatch(r,@"Accessi non riusciti: [1-9]")?"Verificare il rapporto":targeted?"Nessun rilevamento nei file controllati":"Scansione completata";
             // The last scan is saved with local time in dd/MM/yyyy HH:mm together with the verdict
             // and the full report. The Ultima scansione button reads it back.
-            App.Save(last,App.Json().Serialize(new{data=DateTime.Now.ToString("dd/MM/yyyy HH:mm"),tipo=label,esito=verdict,report=r}));
+            App.Save(lastScan,App.Json().Serialize(new{data=DateTime.Now.ToString("dd/MM/yyyy HH:mm"),tipo=label,esito=verdict,report=r}));
             if(completed!=null)completed(verdict);
         });
     }
@@ -465,7 +465,7 @@ internal sealed class Dashboard : Form {
     private void ActivityPage(){
         Card actions=PanelCard("Registri del computer");
         FlowLayoutPanel row=Row(actions);
-        Btn(row,"Ultima scansione",delegate{Dictionary<string,object> j=App.Load(last);SetReport(j.Count==0?"Nessuna scansione eseguita.":App.Str(j,"report"));},true);
+        Btn(row,"Ultima scansione",delegate{Dictionary<string,object> j=App.Load(lastScan);SetReport(j.Count==0?"Nessuna scansione eseguita.":App.Str(j,"report"));},true);
         // Both alert logs are merged and sorted by full line text, newest first only if lines
         // begin with a sortable timestamp.
         Btn(row,"Rilevamenti",delegate{IOrderedEnumerable<string> rows=Enumerable.OrderByDescending(Enumerable.Concat(App.Tail(alerts,100),App.Tail(Path.Combine(App.Profile,"rilevamenti-locali.log"),100)),(string x)=>x);SetReport(Enumerable.Any(rows)?String.Join("\r\n",rows):"Nessun rilevamento registrato.");},false);
@@ -541,9 +541,9 @@ internal sealed class Dashboard : Form {
             Card trial=PanelCard("Prova gratuita di 15 giorni");
             LabelIn(trial,TrialAccess.Message);
             LabelIn(trial,"I 15 giorni decorrono dal primo avvio della prova su questo PC. La verifica della prova richiede Internet.");
-            FlowLayoutPanel row2=Row(trial);
-            Btn(row2,"Avvia prova gratuita",delegate{Work("Prova gratuita",delegate{return TrialAccess.Refresh(true);},delegate(string result){SetNote(result);Open("Licenza");},null);},true);
-            Btn(row2,"Verifica prova",delegate{Work("Verifica della prova",delegate{return TrialAccess.Refresh(false);},delegate(string result){SetNote(result);Open("Licenza");},null);},false);
+            FlowLayoutPanel trialRow=Row(trial);
+            Btn(trialRow,"Avvia prova gratuita",delegate{Work("Prova gratuita",delegate{return TrialAccess.Refresh(true);},delegate(string result){SetNote(result);Open("Licenza");},null);},true);
+            Btn(trialRow,"Verifica prova",delegate{Work("Verifica della prova",delegate{return TrialAccess.Refresh(false);},delegate(string result){SetNote(result);Open("Licenza");},null);},false);
             LabelIn(trial,"Puoi passare alla licenza annuale in qualsiasi momento inserendo il codice qui sopra. Non occorre reinstallare il programma.");
         }
     }

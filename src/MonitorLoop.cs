@@ -25,10 +25,10 @@ sealed class MonitorLoop {
         }
     }
     void Drives() {
-        var safe = StorageVolumes.Snapshot(); StorageVolumes.ObserveForMonitor(safe);
+        var volumes = StorageVolumes.Snapshot(); StorageVolumes.ObserveForMonitor(volumes);
         // Only internal volumes with a trusted identity are watched; watchers for roots no longer
         // in that set are disposed.
-        var roots = new HashSet<string>(safe.Where(delegate (DataDevice d) { return d.Internal && StorageVolumes.Trusted(d.Id); }).Select(delegate (DataDevice d) { return d.Path; }), StringComparer.OrdinalIgnoreCase);
+        var roots = new HashSet<string>(volumes.Where(delegate (DataDevice d) { return d.Internal && StorageVolumes.Trusted(d.Id); }).Select(delegate (DataDevice d) { return d.Path; }), StringComparer.OrdinalIgnoreCase);
         foreach (string old in watchers.Keys.Where(delegate (string k) { return !roots.Contains(k); }).ToArray()) { watchers[old].Dispose(); watchers.Remove(old); }
         foreach (string root in roots) {
             try {

@@ -26,12 +26,12 @@ static class Program
             if (command == "--folder-maintenance")
             {
                 try { FolderProtection.Maintenance(); return 0; }
-                catch (Exception maintenance) { FolderProtection.Record(maintenance.Message, 2104, System.Diagnostics.EventLogEntryType.Error); return 1; }
+                catch (Exception ex) { FolderProtection.Record(ex.Message, 2104, System.Diagnostics.EventLogEntryType.Error); return 1; }
             }
             if (command == "--configure-folder" && args.Length == 3)
             {
                 try { FolderProtection.Configure(App.Utf.GetString(Convert.FromBase64String(args[1])), args[2] == "yes"); return 0; }
-                catch (Exception configure) { MessageBox.Show(configure.Message, App.Name); return 1; }
+                catch (Exception ex) { MessageBox.Show(ex.Message, App.Name); return 1; }
             }
             if (command == "--configure-alerts")
             {
@@ -41,7 +41,7 @@ static class Program
             if (command == "--scheduled-scan")
             {
                 try { ServerScanning.Run(); return 0; }
-                catch (Exception scheduledScan) { FolderProtection.Record(scheduledScan.Message, 2111, System.Diagnostics.EventLogEntryType.Error); return 1; }
+                catch (Exception ex) { FolderProtection.Record(ex.Message, 2111, System.Diagnostics.EventLogEntryType.Error); return 1; }
             }
             if (command == "--service") { ServiceBase.Run(new SecurityService()); return 0; }
             if (command == "--monitor") { new MonitorLoop().Run(); return 0; }

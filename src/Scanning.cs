@@ -120,7 +120,7 @@ static class Scanning {
         return output;
     }
     internal static string Manual(string path, Func<bool> stop, ScanProgress progress, string source = null, bool allowMountRoot = false) {
-        var logic = Engine.Ready; var files = new List<string>(); long total = 0; int errors = 0; bool partial = false;
+        var signatures = Engine.Ready; var files = new List<string>(); long total = 0; int errors = 0; bool partial = false;
         var pauseClock = System.Diagnostics.Stopwatch.StartNew(); bool paused = App.Paused();
         // `paused` keeps its last value between 250 ms refreshes, so a pause can take up to that
         // long to take effect.
@@ -130,9 +130,9 @@ static class Scanning {
         foreach (string item in Walk(path, delegate(string x) {errors++;}, cancel, null, allowMountRoot)) {
             // Keeps at most 100000 paths for the heuristic phase but keeps counting. When ClamAV
             // is not ready the list is the only scan, so the walk stops at the cap.
-            total++; progress.Found(); if (files.Count < 100000) files.Add(item); else { partial = true; if (!logic) break; }
+            total++; progress.Found(); if (files.Count < 100000) files.Add(item); else { partial = true; if (!signatures) break; }
         }
-        return ScanContents(path, files, total, errors, partial, logic, cancel, progress, source, false);
+        return ScanContents(path, files, total, errors, partial, signatures, cancel, progress, source, false);
     }
     internal static string QuickFiles(List<string> files, int errors, Func<bool> cancel, ScanProgress progress, string source) {
         if (cancel()) throw new OperationCanceledException();

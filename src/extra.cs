@@ -48,11 +48,11 @@ internal static class PortableStorage {
   var selected=QuickMedia.Select<MediaDevices.MediaFileSystemInfo>(device.GetRootDirectory(),dir=>((MediaDevices.MediaDirectoryInfo)dir).EnumerateFileSystemInfos(),item=>item is MediaDevices.MediaDirectoryInfo,item=>item.Name,item=>(long)item.Length,item=>!(item is MediaDevices.MediaDirectoryInfo) && !(item is MediaDevices.MediaFileInfo),cancel,out inaccessible);
   string work=Path.Combine(App.Profile,"Scansione-periferica-"+Guid.NewGuid().ToString("N")); Directory.CreateDirectory(work);
   // The quick scan stages at most 64 MB in total and keeps 64 MB of disk free.
-  try { var buffer=new byte[128*1024]; var names=new Dictionary<string,string>(); var roots=new DriveInfo(Path.GetPathRoot(work)); long budget=64L*1024*1024,freeReserve=64L*1024*1024; int index=0;
+  try { var buffer=new byte[128*1024]; var names=new Dictionary<string,string>(); var drive=new DriveInfo(Path.GetPathRoot(work)); long budget=64L*1024*1024,freeReserve=64L*1024*1024; int index=0;
    // Each file gets the smallest of the free space above the reserve, the remaining budget and 16
    // MB; when the budget reaches zero, later non-empty files fail as unreadable and are counted as
    // inaccessible.
-   foreach(MediaDevices.MediaFileInfo item in selected) { if(cancel()) throw new OperationCanceledException(); progress.Preparing("Lettura della periferica · "+item.Name); long staged=Math.Max(0,roots.AvailableFreeSpace-freeReserve); try { long bytes; string local=Stage(item,work,++index,buffer,Math.Min(staged,Math.Min(budget,16L*1024*1024)),cancel,out bytes); budget-=bytes; names.Add(local,item.FullName); } catch(Exception ex) when(ReadError(ex)){ inaccessible++; } }
+   foreach(MediaDevices.MediaFileInfo item in selected) { if(cancel()) throw new OperationCanceledException(); progress.Preparing("Lettura della periferica · "+item.Name); long free=Math.Max(0,drive.AvailableFreeSpace-freeReserve); try { long bytes; string local=Stage(item,work,++index,buffer,Math.Min(free,Math.Min(budget,16L*1024*1024)),cancel,out bytes); budget-=bytes; names.Add(local,item.FullName); } catch(Exception ex) when(ReadError(ex)){ inaccessible++; } }
    // Local staged paths in the report are swapped back to device paths so the user sees where each
    // file lives on the device.
    string output=Scanning.QuickFiles(names.Keys.ToList(),inaccessible,cancel,progress,"Periferica · "+label); foreach(var pair in names) output=output.Replace(pair.Key,pair.Value); return output;
@@ -66,13 +66,13 @@ internal static class PortableStorage {
   // Each flush scans the work folder, maps paths back, deletes the staged files and resets the
   // batch; the report stops growing after about 160000 characters, though counts keep rising.
   Action flush=()=>{ if(names.Count==0) return; string output=Scanning.Manual(work,cancel,progress,"Periferica · "+label,false); foreach(var pair in names) output=output.Replace(pair.Key,pair.Value); if(report.Length<160000) report.AppendLine(output); foreach(string file in names.Keys) File.Delete(file); inspected+=names.Count; names.Clear(); batchBytes=0; };
-  try { var folders=new Stack<MediaDevices.MediaDirectoryInfo>(); var visited=new HashSet<string>(StringComparer.Ordinal); folders.Push(device.GetRootDirectory()); var buffer=new byte[128*1024]; var roots=new DriveInfo(Path.GetPathRoot(work));
+  try { var folders=new Stack<MediaDevices.MediaDirectoryInfo>(); var visited=new HashSet<string>(StringComparer.Ordinal); folders.Push(device.GetRootDirectory()); var buffer=new byte[128*1024]; var drive=new DriveInfo(Path.GetPathRoot(work));
    // Folder ids already visited are skipped, so a device that lists the same folder twice is not
    // walked in a loop.
    while(folders.Count>0) { if(cancel()) throw new OperationCanceledException(); var folder=folders.Pop(); if(!visited.Add(folder.Id)) continue; MediaDevices.MediaFileSystemInfo[] items; try { items=folder.EnumerateFileSystemInfos().ToArray(); } catch(Exception ex) when(ReadError(ex)) { inaccessible++; continue; }
     // A batch is flushed at 128 files or 64 MB, whichever comes first; one large file can push a
     // batch past 64 MB, up to the free space above the reserve.
-    foreach(var item in items) { if(cancel()) throw new OperationCanceledException(); var child=item as MediaDevices.MediaDirectoryInfo; if(child!=null){folders.Push(child);continue;} var file=item as MediaDevices.MediaFileInfo; if(file==null) continue; progress.Preparing("Lettura della periferica · "+file.Name); long staged=Math.Max(0,roots.AvailableFreeSpace-64L*1024*1024); string local; long copied; try { local=Stage(file,work,++stageIndex,buffer,staged,cancel,out copied); } catch(Exception ex) when(ReadError(ex)) { inaccessible++; continue; } names.Add(local,file.FullName); batchBytes+=copied; if(names.Count>=128 || batchBytes>=64L*1024*1024) flush(); }
+    foreach(var item in items) { if(cancel()) throw new OperationCanceledException(); var child=item as MediaDevices.MediaDirectoryInfo; if(child!=null){folders.Push(child);continue;} var file=item as MediaDevices.MediaFileInfo; if(file==null) continue; progress.Preparing("Lettura della periferica · "+file.Name); long free=Math.Max(0,drive.AvailableFreeSpace-64L*1024*1024); string local; long copied; try { local=Stage(file,work,++stageIndex,buffer,free,cancel,out copied); } catch(Exception ex) when(ReadError(ex)) { inaccessible++; continue; } names.Add(local,file.FullName); batchBytes+=copied; if(names.Count>=128 || batchBytes>=64L*1024*1024) flush(); }
    }
    // The last partial batch is flushed before totals are read; an empty or fully unreadable device
    // still raises a warning.

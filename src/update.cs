@@ -33,12 +33,12 @@ internal static class Migration
                 using (process)
                 {
                     var line = Convert.ToString(process["CommandLine"]);
-                    var created = Convert.ToString(process["ExecutablePath"]);
+                    var executablePath = Convert.ToString(process["ExecutablePath"]);
                     // Only the loop started by the old monitor is stopped. It must run in this
                     // session, from the system PowerShell, and its command line must end with
                     // exactly the old arguments. Other PowerShell windows are left alone.
                     if (Convert.ToInt32(process["SessionId"]) != currentSession ||
-                        !string.Equals(powershell, created, StringComparison.OrdinalIgnoreCase) ||
+                        !string.Equals(powershell, executablePath, StringComparison.OrdinalIgnoreCase) ||
                         !line.EndsWith(" " + loopArgs, StringComparison.OrdinalIgnoreCase)) continue;
                     using (var loop = System.Diagnostics.Process.GetProcessById(Convert.ToInt32(process["ProcessId"])))
                     try
@@ -238,8 +238,8 @@ internal static class OutlookInbox
             ns = Call(session, "GetNamespace", "MAPI");
             stage = "Lettura delle caselle di Outlook";
             stores = Get(ns, "Stores");
-            int total_stores = Convert.ToInt32(Get(stores, "Count"));
-            for (int s = 1; s <= total_stores; s++)
+            int storeCount = Convert.ToInt32(Get(stores, "Count"));
+            for (int s = 1; s <= storeCount; s++)
             {
                 token.ThrowIfCancellationRequested();
                 object store = null, inbox = null, items = null;
