@@ -40,13 +40,13 @@ sealed class ScanProgress {
             // 99 until End confirms success.
             int percent = success ? 100 : total < 0 ? -1 : plan == 0 ? 0 : (int) Math.Min(99, Math.Floor(100.0 * current / plan));
             string head = (outcome ?? phase) + (percent < 0 ? "" : "   ·   " + percent + (outcome == null && (previousPlan > 0 || later > 0) ? "% complessivo" : "%"));
-            string info = (total < 0 ? "File individuati" + ": " + found.ToString("N0") : "File della fase" + ": " + count.ToString("N0") + " / " + total.ToString("N0")) + "   ·   " + "Trascorso" + ": " + Duration(elapsed);
+            string info = (total < 0 ? "File individuati: " + found.ToString("N0") : "File della fase: " + count.ToString("N0") + " / " + total.ToString("N0")) + "   ·   Trascorso: " + Duration(elapsed);
             if (outcome == null && total >= 0) {
                 string remainLabel = later > 0 ? "Residuo fase" : "Tempo residuo"; long remaining = total - count; double learned = (elapsed - firstResult).TotalSeconds;
                 // Rate is measured from the first result, so start-up time is left out. Example:
                 // 30 s for results 2–11 (count 11) with 90 left gives ceil(30*90/10) = 270 s.
-                if (count >= 3 && learned >= 1 && remaining > 0) { double estimate = Math.Ceiling(learned * remaining / (count - 1)); if (estimate < TimeSpan.MaxValue.TotalSeconds - 1) info += "   ·   " + remainLabel + " stimato" + ": circa " + Duration(TimeSpan.FromSeconds(estimate)); }
-                else if (count >= total && count > 0) info += "   ·   Finalizzazione fase"; else if (total > 0) info += "   ·   " + remainLabel + ": " + "in calcolo";
+                if (count >= 3 && learned >= 1 && remaining > 0) { double estimate = Math.Ceiling(learned * remaining / (count - 1)); if (estimate < TimeSpan.MaxValue.TotalSeconds - 1) info += "   ·   " + remainLabel + " stimato: circa " + Duration(TimeSpan.FromSeconds(estimate)); }
+                else if (count >= total && count > 0) info += "   ·   Finalizzazione fase"; else if (total > 0) info += "   ·   " + remainLabel + ": in calcolo";
             }
             return new View { Percent = percent, Head = head, Info = info, Running = outcome == null };
         }

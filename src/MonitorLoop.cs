@@ -35,8 +35,8 @@ sealed class MonitorLoop {
                 // A 64 KiB buffer lowers the chance of the watcher overflowing under bursts;
                 // overflows arrive through the Error handler.
                 if (!watchers.ContainsKey(root)) { var watcher = new FileSystemWatcher(root) { IncludeSubdirectories = true, InternalBufferSize = 65536, NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size | NotifyFilters.LastWrite };
-                    watcher.Created += Changed; watcher.Changed += Changed; watcher.Renamed += delegate (object s, RenamedEventArgs e) {Changed(s, e);}; watcher.Error += delegate (object s, ErrorEventArgs e) { App.Log(log, "Monitor volume" + " · " + e.GetException().Message); }; try { watcher.EnableRaisingEvents = true; } catch { watcher.Dispose(); throw; } watchers.Add(root, watcher); }
-            } catch (Exception ex) { App.Log(log, "Monitor volume" + " · " + ex.Message); }
+                    watcher.Created += Changed; watcher.Changed += Changed; watcher.Renamed += delegate (object s, RenamedEventArgs e) {Changed(s, e);}; watcher.Error += delegate (object s, ErrorEventArgs e) { App.Log(log, "Monitor volume · " + e.GetException().Message); }; try { watcher.EnableRaisingEvents = true; } catch { watcher.Dispose(); throw; } watchers.Add(root, watcher); }
+            } catch (Exception ex) { App.Log(log, "Monitor volume · " + ex.Message); }
         }
     }
     void Check(string[] paths) {
@@ -51,7 +51,7 @@ sealed class MonitorLoop {
                     if (current == null || !File.Exists(current) || (File.GetAttributes(current) & FileAttributes.ReparsePoint) != 0) continue;
                     valid.Add(current);
                     string reason = Scanning.Inspect(current, null, driverHashes);
-                    if (reason != "") App.Log(alerts, "Da verificare" + " · " + current + " · " + reason);
+                    if (reason != "") App.Log(alerts, "Da verificare · " + current + " · " + reason);
                 } catch (IOException) { } catch (UnauthorizedAccessException) { }
             }
             if (valid.Count == 0 || !Engine.Ready || App.Paused()) return;
@@ -66,8 +66,8 @@ sealed class MonitorLoop {
                 lock (gate) foreach (string path in valid) if (pending.Count < 2500) pending.Add(path);
                 return;
             }
-            foreach (string line in found.Split('\n')) if (line.TrimEnd().EndsWith(" FOUND", StringComparison.Ordinal)) App.Log(alerts, "ClamAV" + " · " + line.TrimEnd());
-            if (code > 1) App.Log(log, "Analisi firme incompleta" + " · " + code);
+            foreach (string line in found.Split('\n')) if (line.TrimEnd().EndsWith(" FOUND", StringComparison.Ordinal)) App.Log(alerts, "ClamAV · " + line.TrimEnd());
+            if (code > 1) App.Log(log, "Analisi firme incompleta · " + code);
         } catch (OperationCanceledException) { } catch (Exception ex) { App.Log(log, ex.Message); }
     }
 
@@ -78,7 +78,7 @@ sealed class MonitorLoop {
             while (true) {
                 // Volumes are refreshed and the heartbeat written every 5 s. The heartbeat exposes
                 // pause state and the watcher count.
-                DateTime now = DateTime.UtcNow; if (now >= nextDrives) { try { Drives(); } catch (Exception ex) { App.Log(log, "Inventario volumi" + " · " + ex.Message); } nextDrives = now.AddSeconds(5); }
+                DateTime now = DateTime.UtcNow; if (now >= nextDrives) { try { Drives(); } catch (Exception ex) { App.Log(log, "Inventario volumi · " + ex.Message); } nextDrives = now.AddSeconds(5); }
                 bool paused = App.Paused();
                 if (now >= nextBeat) { App.Save(heartbeat, App.Json().Serialize(new { utc = now.ToString("o"), ruolo = "SERVER", version = "0.10.5", pid = Process.GetCurrentProcess().Id, pausa = paused, watchers = watchers.Count })); nextBeat = now.AddSeconds(5); }
                 lock (gate) {

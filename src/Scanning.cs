@@ -68,7 +68,7 @@ static class Scanning {
         // match.
         if (knownDriver || (hashes != null && hashes.Count > 0 && Watched.Contains(extension))) {
             string hash = App.Hash(path);
-            if (knownDriver && driverHashes.Contains(hash)) reasons.Add("Driver malevolo noto" + " · LOLDrivers · SHA-256 " + hash);
+            if (knownDriver && driverHashes.Contains(hash)) reasons.Add("Driver malevolo noto · LOLDrivers · SHA-256 " + hash);
             if (hashes != null && hashes.Contains(hash)) reasons.Add("Hash presente nelle definizioni aggiuntive");
         }
         return string.Join(" · ", reasons);
@@ -165,7 +165,7 @@ static class Scanning {
                 // incomplete run.
                 if (exit != 0 && exit != 1) progress.Warn();
                 malware = exit == 1; result.AppendLine(exit == 1 ? "Minacce rilevate" : exit == 0 ? "Nessun rilevamento nei file analizzati" : "Scansione ClamAV incompleta"); result.AppendLine(detail);
-            } catch (IOException exception) { progress.Warn(); result.AppendLine("Scansione ClamAV incompleta" + " · " + exception.Message); }
+            } catch (IOException exception) { progress.Warn(); result.AppendLine("Scansione ClamAV incompleta · " + exception.Message); }
             // Coverage is checked against the inventoried count, not the list size, so a truncated
             // list also appears here.
             string coverage = progress.Coverage(fileCount); if (coverage.Length > 0) result.AppendLine(coverage);
@@ -187,7 +187,7 @@ static class Scanning {
         if (errors > 0 || limited || !signatures) progress.Warn(); result.AppendLine("File analizzati: " + analysed + " · Indicatori: " + heuristics + " · Accessi non riusciti: " + errors);
         // Without a source, the fallback label and the path are joined inside the parentheses;
         // with a source, the path is left out.
-        if (malware || heuristics > 0) App.Log(Path.Combine(App.Profile, "rilevamenti-locali.log"), (source ?? "Scansione manuale" + " · " + path) + " · riscontri da verificare");
+        if (malware || heuristics > 0) App.Log(Path.Combine(App.Profile, "rilevamenti-locali.log"), (source ?? "Scansione manuale · " + path) + " · riscontri da verificare");
         return result.ToString();
     }
 }
