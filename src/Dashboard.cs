@@ -74,7 +74,7 @@ internal sealed class Dashboard : Form {
         // Height follows the aspect ratio of the layout's "size" entry, capped at 94% of the work
         // area. Example: width 1180 with a 1180×720 layout gives 720, unless 94% of the screen
         // height is smaller.
-        ClientSize=new Size(width, Math.Min((int)((double)width*(double)canvas.LayoutMap["size"][1]/canvas.LayoutMap["size"][0]), (int)(area.Height*0.94)));
+        ClientSize=new Size(width, Math.Min((int)((double)width*canvas.LayoutMap["size"][1]/canvas.LayoutMap["size"][0]), (int)(area.Height*0.94)));
         // Each minimum is clamped to the work area so the window can still fit on screens smaller
         // than 800×490.
         MinimumSize=new Size(Math.Min(800,area.Width),Math.Min(490,area.Height));
@@ -208,7 +208,7 @@ internal sealed class Dashboard : Form {
         // The last 3 lines of each log are merged and sorted descending by text with leading '['
         // trimmed. This orders by date only if the lines start with a sortable timestamp. The top
         // 3 are kept.
-        string[] events=Enumerable.Take(Enumerable.OrderByDescending(Enumerable.Concat(App.Tail(history,3),App.Tail(Path.Combine(App.Data,"servizio.log"),3)),(string l)=>l.TrimStart('[')),3).ToArray();
+        string[] events=App.Tail(history,3).Concat(App.Tail(Path.Combine(App.Data,"servizio.log"),3)).OrderByDescending(l=>l.TrimStart('[')).Take(3).ToArray();
         canvas.Report=events.Length==0?"Nessuna attività registrata":String.Join("\n",events);
         // While a scan with progress runs, the home report shows its title and current phase
         // instead of the log lines.
@@ -282,7 +282,7 @@ internal sealed class Dashboard : Form {
         }finally{pages.ResumeLayout(true);}
     }
     private Card PanelCard(string title){
-        Card card=new Card{};
+        Card card=new Card();
         cards.Add(card);pages.Controls.Add(card);
         card.Controls.Add(new Label{AutoSize=true,Text=title,Font=heading,ForeColor=Ink.Navy,Margin=new Padding(0,0,0,4)});
         return card;
@@ -468,8 +468,8 @@ internal sealed class Dashboard : Form {
         Btn(row,"Ultima scansione",delegate{Dictionary<string,object> j=App.Load(lastScan);SetReport(j.Count==0?"Nessuna scansione eseguita.":App.Str(j,"report"));},true);
         // Both alert logs are merged and sorted by full line text, newest first only if lines
         // begin with a sortable timestamp.
-        Btn(row,"Rilevamenti",delegate{IOrderedEnumerable<string> rows=Enumerable.OrderByDescending(Enumerable.Concat(App.Tail(alerts,100),App.Tail(Path.Combine(App.Profile,"rilevamenti-locali.log"),100)),(string x)=>x);SetReport(Enumerable.Any(rows)?String.Join("\r\n",rows):"Nessun rilevamento registrato.");},false);
-        Btn(row,"Registro servizio",delegate{SetReport(String.Join("\r\n",Enumerable.Concat(App.Tail(Path.Combine(App.Data,"servizio.log"),65),App.Tail(history,35))));},false);
+        Btn(row,"Rilevamenti",delegate{IOrderedEnumerable<string> rows=App.Tail(alerts,100).Concat(App.Tail(Path.Combine(App.Profile,"rilevamenti-locali.log"),100)).OrderByDescending(x=>x);SetReport(rows.Any()?String.Join("\r\n",rows):"Nessun rilevamento registrato.");},false);
+        Btn(row,"Registro servizio",delegate{SetReport(String.Join("\r\n",App.Tail(Path.Combine(App.Data,"servizio.log"),65).Concat(App.Tail(history,35))));},false);
     }
     private async void CheckUpdate(){
         try{
@@ -678,8 +678,8 @@ internal sealed class Dashboard : Form {
         menu.Opening+=delegate(object s,System.ComponentModel.CancelEventArgs e){
             // Old items are disposed on each opening because the list is rebuilt from the current
             // devices every time.
-            ToolStripItem[] old=Enumerable.ToArray(Enumerable.Cast<ToolStripItem>(menu.Items));menu.Items.Clear();foreach(ToolStripItem item in old)item.Dispose();
-            foreach(DataDevice device in Enumerable.OrderBy(Enumerable.Concat(volumes.Available,portable.Available),delegate(DataDevice d){return d.Label;}))
+            ToolStripItem[] old=menu.Items.Cast<ToolStripItem>().ToArray();menu.Items.Clear();foreach(ToolStripItem item in old)item.Dispose();
+            foreach(DataDevice device in volumes.Available.Concat(portable.Available).OrderBy(d=>d.Label))
                 menu.Items.Add(device.Label,null,delegate(object sender,EventArgs args){BeginInvoke(new Action(delegate{ScanDevice(device,false);}));});
             if(menu.Items.Count==0)menu.Items.Add("Nessuna periferica collegata").Enabled=false;
             e.Cancel=false;
@@ -696,7 +696,7 @@ internal sealed class Dashboard : Form {
         if(cancel!=null||App.Paused()){
             // While busy or paused the request is queued once per device and mode. A duplicate
             // press adds nothing.
-            if(!Enumerable.Any(accepted,delegate(KeyValuePair<DataDevice,bool> r){return r.Key==target&&r.Value==quick;}))accepted.Enqueue(new KeyValuePair<DataDevice,bool>(target,quick));
+            if(!accepted.Any(r=>r.Key==target&&r.Value==quick))accepted.Enqueue(new KeyValuePair<DataDevice,bool>(target,quick));
             SetNote("Scansione in attesa che la protezione sia disponibile.");return;
         }
         ShowApp();Open("Scansioni");if(page!="Scansioni")return;activeMedia=target;

@@ -28,14 +28,14 @@ sealed class MonitorLoop {
         var volumes = StorageVolumes.Snapshot(); StorageVolumes.ObserveForMonitor(volumes);
         // Only internal volumes with a trusted identity are watched; watchers for roots no longer
         // in that set are disposed.
-        var roots = new HashSet<string>(volumes.Where(delegate (DataDevice d) { return d.Internal && StorageVolumes.Trusted(d.Id); }).Select(delegate (DataDevice d) { return d.Path; }), StringComparer.OrdinalIgnoreCase);
-        foreach (string old in watchers.Keys.Where(delegate (string k) { return !roots.Contains(k); }).ToArray()) { watchers[old].Dispose(); watchers.Remove(old); }
+        var roots = new HashSet<string>(volumes.Where(d => d.Internal && StorageVolumes.Trusted(d.Id)).Select(d => d.Path), StringComparer.OrdinalIgnoreCase);
+        foreach (string old in watchers.Keys.Where(k => !roots.Contains(k)).ToArray()) { watchers[old].Dispose(); watchers.Remove(old); }
         foreach (string root in roots) {
             try {
                 // A 64 KiB buffer lowers the chance of the watcher overflowing under bursts;
                 // overflows arrive through the Error handler.
                 if (!watchers.ContainsKey(root)) { var watcher = new FileSystemWatcher(root) { IncludeSubdirectories = true, InternalBufferSize = 65536, NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size | NotifyFilters.LastWrite };
-                    watcher.Created += Changed; watcher.Changed += Changed; watcher.Renamed += delegate (object s, RenamedEventArgs e) {Changed(s, e);}; watcher.Error += delegate (object s, ErrorEventArgs e) { App.Log(log, "Monitor volume · " + e.GetException().Message); }; try { watcher.EnableRaisingEvents = true; } catch { watcher.Dispose(); throw; } watchers.Add(root, watcher); }
+                    watcher.Created += Changed; watcher.Changed += Changed; watcher.Renamed += Changed; watcher.Error += delegate (object s, ErrorEventArgs e) { App.Log(log, "Monitor volume · " + e.GetException().Message); }; try { watcher.EnableRaisingEvents = true; } catch { watcher.Dispose(); throw; } watchers.Add(root, watcher); }
             } catch (Exception ex) { App.Log(log, "Monitor volume · " + ex.Message); }
         }
     }

@@ -108,10 +108,10 @@ static class Scanning {
             // App.Paused is polled at most every 250 ms; stop() is checked on every call.
             Func<bool> cancelQuick = delegate { if (stop()) return true; if (pauseClock.ElapsedMilliseconds < 250) return false; pauseClock.Restart(); return App.Paused(); };
             int errors;
-            List<string> files = QuickMedia.Select<FileSystemInfo>(new DirectoryInfo(root), delegate (FileSystemInfo dir) { return ((DirectoryInfo)dir).EnumerateFileSystemInfos(); }, delegate (FileSystemInfo item) { return item is DirectoryInfo; },
-                delegate (FileSystemInfo item) { return item.Name; }, delegate (FileSystemInfo item) { return ((FileInfo)item).Length; },
-                delegate (FileSystemInfo item) { return (item.Attributes & FileAttributes.ReparsePoint) != 0; }, cancelQuick, out errors)
-                    .Select(delegate (FileSystemInfo f) { return f.FullName; }).ToList();
+            List<string> files = QuickMedia.Select<FileSystemInfo>(new DirectoryInfo(root), dir => ((DirectoryInfo)dir).EnumerateFileSystemInfos(), item => item is DirectoryInfo,
+                item => item.Name, item => ((FileInfo)item).Length,
+                item => (item.Attributes & FileAttributes.ReparsePoint) != 0, cancelQuick, out errors)
+                    .Select(f => f.FullName).ToList();
             output = QuickFiles(files, errors, cancelQuick, progress, source);
         } else output = Manual(root, stop, progress, source, true);
         // Checked again at the end, so a report from a device swapped mid-scan is dropped rather

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 
 internal static class Migration
@@ -75,13 +76,13 @@ internal static class Migration
         {
             // COM objects are released in the finally block so that an early return or an
             // exception does not leave the shortcut or the shell object held.
-            if (link != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(link);
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(shell);
+            if (link != null) Marshal.ReleaseComObject(link);
+            Marshal.ReleaseComObject(shell);
         }
     }
 }
 
-internal sealed class OutlookInboxUnavailableException : System.IO.IOException
+internal sealed class OutlookInboxUnavailableException : IOException
 {
     internal OutlookInboxUnavailableException(string message, Exception cause) : base(message, cause) { }
 }
@@ -167,7 +168,7 @@ internal static class OutlookInbox
         // Connects to an already running Outlook first. Only the three listed COM results fall
         // through to the checks below. Any other failure goes straight up to the caller.
         try { return active(); }
-        catch (System.Runtime.InteropServices.COMException ex)
+        catch (COMException ex)
             when (ex.HResult == -2147221021 || ex.HResult == -2147221164 || ex.HResult == -2147221005)
         {
             if (running("OUTLOOK"))
@@ -322,7 +323,7 @@ internal static class OutlookInbox
                                     summary.Add(name + " · " + Convert.ToString(Get(attachment, "FileName"))
                                         .Replace("\r", " ").Replace("\n", " "));
                                 }
-                                catch (Exception ex) when (Cause(ex) is System.Runtime.InteropServices.COMException)
+                                catch (Exception ex) when (Cause(ex) is COMException)
                                 { omitted++; }
                                 finally { Release(attachment); }
                             }
@@ -331,7 +332,7 @@ internal static class OutlookInbox
                             // on the next run.
                             seen[id] = received;
                         }
-                        catch (Exception ex) when (Cause(ex) is System.Runtime.InteropServices.COMException)
+                        catch (Exception ex) when (Cause(ex) is COMException)
                         { omitted++; }
                         finally { Release(atts); Release(mail); }
                     }
@@ -341,13 +342,13 @@ internal static class OutlookInbox
                     // stops them being copied twice.
                     if (complete) since[storeId] = cycleEnd.AddMinutes(-5);
                 }
-                catch (Exception ex) when (Cause(ex) is System.Runtime.InteropServices.COMException) { omitted++; }
+                catch (Exception ex) when (Cause(ex) is COMException) { omitted++; }
                 finally { Release(items); Release(inbox); Release(store); }
             }
             // If no inbox could be opened, the run is reported as an error instead of as an empty,
             // clean result.
             if (inboxes == 0)
-                throw new System.IO.IOException("Nessuna cartella Posta in arrivo accessibile nella sessione di Outlook classico.");
+                throw new IOException("Nessuna cartella Posta in arrivo accessibile nella sessione di Outlook classico.");
             var files = Directory.GetFiles(dir);
             var header = inboxes + " cartelle Posta in arrivo · " + messages +
                 " messaggi · elementi omessi o non accessibili: " + omitted + ".";
@@ -372,15 +373,12 @@ internal static class OutlookInbox
                 // message older than every checkpoint is normally stopped by the break above
                 // before it is looked up in Seen.
                 if (cache.Seen.Count > 8192)
-                    foreach (var old in System.Linq.Enumerable.ToArray(
-                        System.Linq.Enumerable.Select(System.Linq.Enumerable.Take(
-                            System.Linq.Enumerable.OrderBy(cache.Seen, kv => kv.Value), cache.Seen.Count - 4096),
-                            kv => kv.Key)))
+                    foreach (var old in cache.Seen.OrderBy(kv => kv.Value).Take(cache.Seen.Count - 4096).Select(kv => kv.Key).ToArray())
                         cache.Seen.Remove(old);
             }
             return result;
         }
-        catch (Exception ex) when (Cause(ex) is System.Runtime.InteropServices.COMException ||
+        catch (Exception ex) when (Cause(ex) is COMException ||
             Cause(ex) is UnauthorizedAccessException)
         {
             // Only COM and access errors become user-facing messages. The stage tells which step
@@ -409,7 +407,7 @@ internal static class PortableAssembly
         // resolution handle every other assembly.
         if (request.Name != "MediaDevices") return null;
         using (var stream = typeof(PortableAssembly).Assembly.GetManifestResourceStream("MediaDevices.dll"))
-        using (var memory = new System.IO.MemoryStream())
+        using (var memory = new MemoryStream())
         {
             stream.CopyTo(memory);
             return System.Reflection.Assembly.Load(memory.ToArray());
