@@ -2,9 +2,9 @@ using System; using System.Collections.Generic; using System.IO; using System.Li
 
 internal static class PortableStorage {
  [ComImport, Guid("A1567595-4C2F-4574-A6FA-ECEF917B9A40"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
- private interface IManager { void GetDevices(IntPtr ids,ref uint count); void RefreshDeviceList(); void GetDeviceFriendlyName([MarshalAs(UnmanagedType.LPWStr)] string id,[MarshalAs(UnmanagedType.LPWStr)] StringBuilder name,ref uint count); }
+ private interface IPortableDeviceManager { void GetDevices(IntPtr ids,ref uint count); void RefreshDeviceList(); void GetDeviceFriendlyName([MarshalAs(UnmanagedType.LPWStr)] string id,[MarshalAs(UnmanagedType.LPWStr)] StringBuilder name,ref uint count); }
  internal static List<DataDevice> Snapshot() {
-  var result=new List<DataDevice>(); var m=(IManager)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("0AF10CEC-2ECD-4B92-9581-34F6AE0637F3"),true));
+  var result=new List<DataDevice>(); var m=(IPortableDeviceManager)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("0AF10CEC-2ECD-4B92-9581-34F6AE0637F3"),true));
   // The first call only asks for the device count; a zero count returns early, and a count above
   // 8192 is refused rather than used as an allocation size.
   try { uint count=0; m.GetDevices(IntPtr.Zero,ref count); if(count==0 || count>8192) return result;
