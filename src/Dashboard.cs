@@ -487,7 +487,7 @@ internal sealed class Dashboard : Form {
             // the updater.
             if(cancel!=null){SetNote("Aggiornamento rinviato fino al termine dell’operazione.");return;}
             // runas asks for elevation. A refused UAC prompt throws and ends up in the error note.
-            using(Process p=Process.Start(new ProcessStartInfo(App.Exe,"--program-update"){UseShellExecute=true,Verb="runas"})){}
+            using(Process.Start(new ProcessStartInfo(App.Exe,"--program-update"){UseShellExecute=true,Verb="runas"})){}
             // updateFromWindow records whether the window was visible, so the restart after the
             // update can reopen it.
             updateFromWindow=Visible;SetNote("Aggiornamento avviato. La dashboard si riduce nell’area di notifica.");Hide();
@@ -655,8 +655,7 @@ internal sealed class Dashboard : Form {
             // A quick result is offered again only while the device is still present and no deep
             // scan was requested. Stale entries are dequeued and dropped.
             if(!removable.Removed&&!removable.DeepRequested){
-                string text=finished.Value+".";
-                OfferMedia(removable,"Esito della scansione rapida",text+" Vuoi eseguire la scansione approfondita?","Avvia approfondita","Chiudi",false);return;
+                OfferMedia(removable,"Esito della scansione rapida",finished.Value+". Vuoi eseguire la scansione approfondita?","Avvia approfondita","Chiudi",false);return;
             }
         }
         // Accepted scans queued while busy or paused start one at a time, skipping removed
