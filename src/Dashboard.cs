@@ -412,26 +412,26 @@ internal sealed class Dashboard : Form {
     private void Scans(){
         FullMediaCard();
         Card general=PanelCard("Scansione del computer");
-        FlowLayoutPanel a=Row(general);
-        Btn(a,"Scansione rapida",delegate{Scan(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),"Scansione rapida");},true);
-        Btn(a,"Scegli cartella",delegate{Pick(delegate(string p){Scan(p,"Scansione cartella");});},false);
-        Btn(a,"Disco di sistema",delegate{Scan(Path.GetPathRoot(Environment.SystemDirectory),"Scansione disco");},false);
+        FlowLayoutPanel generalRow=Row(general);
+        Btn(generalRow,"Scansione rapida",delegate{Scan(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),"Scansione rapida");},true);
+        Btn(generalRow,"Scegli cartella",delegate{Pick(delegate(string p){Scan(p,"Scansione cartella");});},false);
+        Btn(generalRow,"Disco di sistema",delegate{Scan(Path.GetPathRoot(Environment.SystemDirectory),"Scansione disco");},false);
         Card advanced=PanelCard("Protezione avanzata");
         SuiteActions(advanced);
         Card diagnostic=PanelCard("Diagnostica SERVER");
-        FlowLayoutPanel b=Row(diagnostic);
-        Btn(b,"Rete e firewall",delegate{Work("Rete e firewall",delegate{return Premium.Network();},null);},false);
-        Btn(b,"Salute dischi",delegate{Work("Salute dischi",delegate{return Premium.Disks();},null);},false);
-        Btn(b,"Crea riferimento SHA-256",delegate{Pick(delegate(string p){
+        FlowLayoutPanel diagnosticRow=Row(diagnostic);
+        Btn(diagnosticRow,"Rete e firewall",delegate{Work("Rete e firewall",delegate{return Premium.Network();},null);},false);
+        Btn(diagnosticRow,"Salute dischi",delegate{Work("Salute dischi",delegate{return Premium.Disks();},null);},false);
+        Btn(diagnosticRow,"Crea riferimento SHA-256",delegate{Pick(delegate(string p){
             Card confirmation=PanelCard("Salvare il riferimento per "+p+"?");LabelIn(confirmation,"Un riferimento esistente verrà sostituito dopo la lettura completa.");
             // The reference is replaced only after the confirm button. Annulla just rebuilds the
             // page, which removes this card.
             FlowLayoutPanel confirm=Row(confirmation);Btn(confirm,"Salva riferimento",delegate{ScanWork("Creazione riferimento",delegate(CancellationToken t,ScanProgress progress){return Premium.Integrity(p,true,delegate{return t.IsCancellationRequested;},progress);});},true);Btn(confirm,"Annulla",delegate{Open(page);},false);
             WidthCards();pages.ScrollControlIntoView(confirmation);
         });},false);
-        Btn(b,"Confronta integrità",delegate{Pick(delegate(string p){ScanWork("Verifica integrità",delegate(CancellationToken t,ScanProgress progress){return Premium.Integrity(p,false,delegate{return t.IsCancellationRequested;},progress);});});},false);
-        FlowLayoutPanel c=Row(PanelCard("Controlli automatici"));
-        Btn(c,"Email e download",delegate{Open("Protezione email");},false);
+        Btn(diagnosticRow,"Confronta integrità",delegate{Pick(delegate(string p){ScanWork("Verifica integrità",delegate(CancellationToken t,ScanProgress progress){return Premium.Integrity(p,false,delegate{return t.IsCancellationRequested;},progress);});});},false);
+        FlowLayoutPanel automaticRow=Row(PanelCard("Controlli automatici"));
+        Btn(automaticRow,"Email e download",delegate{Open("Protezione email");},false);
         Card safety=PanelCard("Protezione");
         Btn(Row(safety),"Sospendi o riattiva",delegate{Open("Protezione");},false);
     }
@@ -496,15 +496,15 @@ internal sealed class Dashboard : Form {
     private void Updates(){
         Card signatures=PanelCard("Motore e firme ClamAV");
         LabelIn(signatures,Engine.State);
-        LabelIn(signatures,"Il servizio controlla le firme all’avvio e ogni 6 ore.");FlowLayoutPanel a=Row(signatures);
-        Btn(a,"Controlla adesso",CheckUpdate,true);
-        if(App.Str(license.Values,"update_server")!="")Btn(a,"Firme aggiuntive",delegate{Work("Firme aggiuntive",delegate{return license.Extra();},null);},false);
+        LabelIn(signatures,"Il servizio controlla le firme all’avvio e ogni 6 ore.");FlowLayoutPanel signatureRow=Row(signatures);
+        Btn(signatureRow,"Controlla adesso",CheckUpdate,true);
+        if(App.Str(license.Values,"update_server")!="")Btn(signatureRow,"Firme aggiuntive",delegate{Work("Firme aggiuntive",delegate{return license.Extra();},null);},false);
         LabelIn(signatures,"Firme euristiche dei driver: "+RootkitCatalog.Load().Count.ToString()+" impronte LOLDrivers.");
         Card program=PanelCard("Aggiornamenti del programma");
         Dictionary<string,object> channel=App.Load(Path.Combine(App.Folder,"canale-programma.json"));
         LabelIn(program,"Versione installata 0.10.5 · "+(channel.Count==0?"canale pubblico RenveRio":"canale personalizzato"));
         LabelIn(program,App.Read(ReleaseChannel.StatusFile,"Controllo automatico all’avvio del PC e ogni 6 ore."));
-        if(channel.Count==0){FlowLayoutPanel b=Row(program);Btn(b,"Verifica versione",delegate{Work("Versione del programma",delegate{ReleaseChannel r=ReleaseChannel.Latest();return r.IsNewer?"Disponibile "+r.Version+". Scegli Aggiorna ora.":"È installata la versione più recente.";},null);},true);Btn(b,"Aggiorna ora",CheckProgramNow,false);}
+        if(channel.Count==0){FlowLayoutPanel programRow=Row(program);Btn(programRow,"Verifica versione",delegate{Work("Versione del programma",delegate{ReleaseChannel r=ReleaseChannel.Latest();return r.IsNewer?"Disponibile "+r.Version+". Scegli Aggiorna ora.":"È installata la versione più recente.";},null);},true);Btn(programRow,"Aggiorna ora",CheckProgramNow,false);}
         else{
             TextBox url=Field(program,"URL HTTPS del setup firmato",App.Str(channel,"url"));
             TextBox hash=Field(program,"Impronta SHA-256 del certificato RenveRio",App.Str(channel,"cert_sha256"));

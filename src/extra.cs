@@ -4,20 +4,20 @@ internal static class PortableStorage {
  [ComImport, Guid("A1567595-4C2F-4574-A6FA-ECEF917B9A40"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
  private interface IPortableDeviceManager { void GetDevices(IntPtr ids,ref uint count); void RefreshDeviceList(); void GetDeviceFriendlyName([MarshalAs(UnmanagedType.LPWStr)] string id,[MarshalAs(UnmanagedType.LPWStr)] StringBuilder name,ref uint count); }
  internal static List<DataDevice> Snapshot() {
-  var result=new List<DataDevice>(); var m=(IPortableDeviceManager)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("0AF10CEC-2ECD-4B92-9581-34F6AE0637F3"),true));
+  var result=new List<DataDevice>(); var manager=(IPortableDeviceManager)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("0AF10CEC-2ECD-4B92-9581-34F6AE0637F3"),true));
   // The first call only asks for the device count; a zero count returns early, and a count above
   // 8192 is refused rather than used as an allocation size.
-  try { uint count=0; m.GetDevices(IntPtr.Zero,ref count); if(count==0 || count>8192) return result;
+  try { uint count=0; manager.GetDevices(IntPtr.Zero,ref count); if(count==0 || count>8192) return result;
    int n=(int)count; IntPtr list=Marshal.AllocCoTaskMem(n*IntPtr.Size);
    // Every slot is nulled before the second call, so the cleanup loop can free all n entries even
    // when the device list shrinks between calls and fewer ids are written.
-   try { for(int i=0;i<n;i++) Marshal.WriteIntPtr(list,i*IntPtr.Size,IntPtr.Zero); m.GetDevices(list,ref count);
+   try { for(int i=0;i<n;i++) Marshal.WriteIntPtr(list,i*IntPtr.Size,IntPtr.Zero); manager.GetDevices(list,ref count);
     // Mass-storage and volume ids are skipped because those devices are already reachable as
     // drives; only the first min(n, count) slots are read, since count may have dropped after the
     // refresh.
-    for(int i=0;i<Math.Min(n,(int)count);i++){ string id=Marshal.PtrToStringUni(Marshal.ReadIntPtr(list,i*IntPtr.Size)); if(string.IsNullOrEmpty(id)||id.IndexOf("USBSTOR#",StringComparison.OrdinalIgnoreCase)>=0||id.IndexOf("STORAGE#VOLUME",StringComparison.OrdinalIgnoreCase)>=0) continue; string label="Dispositivo portatile"; try { uint len=0; m.GetDeviceFriendlyName(id,null,ref len); if(len>1 && len<8192){ var b=new StringBuilder((int)len); m.GetDeviceFriendlyName(id,b,ref len); if(b.Length>0) label=b.ToString(); } } catch(COMException) {} result.Add(new DataDevice{Id=id,Portable=true,Label=label}); }
+    for(int i=0;i<Math.Min(n,(int)count);i++){ string id=Marshal.PtrToStringUni(Marshal.ReadIntPtr(list,i*IntPtr.Size)); if(string.IsNullOrEmpty(id)||id.IndexOf("USBSTOR#",StringComparison.OrdinalIgnoreCase)>=0||id.IndexOf("STORAGE#VOLUME",StringComparison.OrdinalIgnoreCase)>=0) continue; string label="Dispositivo portatile"; try { uint len=0; manager.GetDeviceFriendlyName(id,null,ref len); if(len>1 && len<8192){ var b=new StringBuilder((int)len); manager.GetDeviceFriendlyName(id,b,ref len); if(b.Length>0) label=b.ToString(); } } catch(COMException) {} result.Add(new DataDevice{Id=id,Portable=true,Label=label}); }
    } finally { for(int i=0;i<n;i++) Marshal.FreeCoTaskMem(Marshal.ReadIntPtr(list,i*IntPtr.Size)); Marshal.FreeCoTaskMem(list); }
-  } finally { Marshal.FinalReleaseComObject(m); }
+  } finally { Marshal.FinalReleaseComObject(manager); }
   return result; }
  private static bool ReadError(Exception ex) { return ex is IOException || ex is UnauthorizedAccessException || ex is COMException; }
  internal static string Scan(DataDevice target,Func<bool> cancel,ScanProgress progress,bool quick=false) {
